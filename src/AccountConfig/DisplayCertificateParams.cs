@@ -1,0 +1,10 @@
+namespace AccountConfig
+{
+    public class DisplayCertificateParams
+    {
+        public string URL
+        {
+            get; set;
+        }
+    }
+}
