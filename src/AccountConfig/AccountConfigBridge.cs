@@ -1,4 +1,5 @@
 using AccountConfigLib;
+using Dazzle;
 using Dazzle.BaseClassLibrary;
 using Dazzle.BaseClassLibrary.Net;
 using Dazzle.BaseClassLibrary.Utility;
@@ -77,7 +78,7 @@ namespace AccountConfig
             }
             catch (Exception ex)
             {
-                Tracer.Web.Error(ex, "Error calling web script Script Name: {name}");
+                Tracer.Web.Error(ex, $"Error calling web script Script Name: {name}");
             }
         }
 

@@ -849,9 +849,7 @@ namespace AccountConfig
                 }
                 catch (Exception e)
                 {
-                    // This message names StartCustomPortalFlow although the failure is in
-                    // HandleConfigCRResponse.
-                    Tracer.AccountConfig.Error("Exception occured in StartCustomPortalFlow: " + e.ToString() + " ");
+                    Tracer.AccountConfig.Error("Exception occured in HandleConfigCRResponse: " + e.ToString() + " ");
                     Tracer.AccountConfig.AOLogUserActivityError(Config.SupportabilityPrefix + Config.SupportabilityAddAccount + " Request failed due to an error: " + e.Message);
                     SentryCrashReporting.AddBreadCrumb("Exception occured in HandleConfigCRResponse " + e.Message.ToString(), "SelfService");
                     if (taskCompletionSources != null)
@@ -1723,6 +1721,12 @@ namespace AccountConfig
             GETEMAILDISCOVEREDURLUSINGDNSANDDHCP,
             GETAPPCONFIGDISCOVERYDOCUMENT,
             GETALLGACSHYBRIDSTORESINFO
+        }
+
+        // The store type carried by AddStoreArgs.storeType, in ProviderType's numbering.
+        public enum StoreType
+        {
+            CLOUD_ACCOUNT = (int)ProviderType.Cloud
         }
     }
 }

@@ -14,7 +14,6 @@ using Dazzle.Model.Provider.Module;
 using Dazzle.Net;
 using CWA.Web;
 using Dazzle.Common.Models;
-using Dazzle.Config;
 using Dazzle.DeliveryServicesClient;
 using Dazzle.DeliveryServicesClient.DeliveryServices;
 using Dazzle.DeliveryServicesClient.DeliveryServices.Requests;

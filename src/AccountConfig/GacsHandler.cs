@@ -19,6 +19,7 @@ using System.Text.RegularExpressions;
 using System.Timers;
 using System.Windows;
 using UtilityDotNet;
+using EventManager = Shared.EventManager;
 
 namespace AccountConfig
 {
@@ -29,7 +30,7 @@ namespace AccountConfig
     [SupportedOSPlatform("windows")]
     public static class GacsHandler
     {
-        private static readonly GALRIZOHelper galrizoHelper = new GALRIZOHelper();
+        private static readonly CWAHelper galrizoHelper = new CWAHelper();
         private static Timer? settingsTimer;
         public static Timer? discoveryTimer;
         private static bool _isRegistered = false;
@@ -503,7 +504,7 @@ namespace AccountConfig
 
                             GacsApiManager.TryFetchPublicDocumentWithGacsClient(
                                 addAccountEvent.gacsClientHandle,
-                                gacsConfiguredStore, gacsProvider, isPostAuth: true);
+                                gacsConfiguredStore, gacsProvider, waitForCompletion: true);
                         }
                         else
                         {
@@ -1576,7 +1577,7 @@ namespace AccountConfig
                     if (isGacsConfiguredStore)
                     {
                         // set gacsConfig to empty to delete existing gacs settings from domain
-                        ConfigUtils.GALRIZOShareConfigSdkInit("");
+                        ConfigUtils.CWAShareConfigSdkInit("");
                         ConfigUtils.DeleteSharedConfigFiles(false);
 
                         // With both times gone, the next check treats both intervals as elapsed.

@@ -194,9 +194,9 @@ namespace WebToNativeMigration
             // The URL shown for trust and later reported on failure prefers the store URL.
             string trustMessageUrl = !string.IsNullOrWhiteSpace(storeUrl) ? storeUrl : gatewayUrl;
             MessageBoxResult result = MessageBoxProvider.ShowTopMost(CommonResource.WebToNativeMigrationTrustAccountMessage + Environment.NewLine + Environment.NewLine + trustMessageUrl, MessageBoxButton.YesNo, MessageBoxImage.Exclamation, CommonResource.WebToNativeMigrationTrustAccountTitle);
-            // The dialog offers Yes and No but only OK proceeds, so any other result is logged as
+            // The dialog offers Yes and No; only Yes proceeds, so any other result is logged as
             // cancelled.
-            if (result != MessageBoxResult.OK)
+            if (result != MessageBoxResult.Yes)
             {
                 Analytics.CtxAnalytics.GetAnalytics().LogEvent(Analytics.CtxAnalyticsConst.CATEGORY_WEB_TO_NATIVE_ACCOUNT, Analytics.CtxAnalyticsConst.ACTION_ADD_ACCOUNT_FROM_WEB_TO_NATIVE, Analytics.CtxAnalyticsConst.LABEL_WEB_TO_NATIVE_ACCOUNT_CANCELLED, 1);
                 return;
@@ -252,8 +252,8 @@ namespace WebToNativeMigration
         private void InvokeAddAccountWithoutUI(string url)
         {
             Tracer.WebToNativeAccountMigration.AOLogUserActivityInfo($"{Dazzle.Config.SupportabilityPrefix}{Dazzle.Config.SupportabilityNativeAppMandate} " +
-                        $"Adding account with url: ${url}");
-            Tracer.WebToNativeAccountMigration.Trace("Invoking AddAccountWithoutUI with url: $" + url);
+                        $"Adding account with url: {url}");
+            Tracer.WebToNativeAccountMigration.Trace("Invoking AddAccountWithoutUI with url: " + url);
             // The returned id is compared with the id on the completion event.
             string requestId = controller.AddAccountWithoutUI(url, "false", null, false, "", true);
             addAccountRequestId = requestId;

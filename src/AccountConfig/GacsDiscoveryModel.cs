@@ -6,7 +6,7 @@ namespace AccountConfig
     /// Holds the fields of a discovery result: a signature, the raw response body, the address and
     /// the HTTP status code.
     /// </summary>
-    public class GacsHybridDiscoveryModel
+    public class GacsDiscoveryModel
     {
         [JsonProperty("signature")]
         public string Signature { get; set; }
@@ -18,6 +18,6 @@ namespace AccountConfig
         public string Address { get; set; }
 
         [JsonProperty("statusCode")]
-        public int StatusCode { get; set; }
+        public int? StatusCode { get; set; }
     }
 }
