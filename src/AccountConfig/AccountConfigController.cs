@@ -1659,14 +1659,13 @@ namespace AccountConfig
                             privateGacsUrl = ConfigUtils.GetWorkspaceGacsSettingsEndPoint(response?.GacsSettingsEndpoints?.privateEndPoint?.url);
                         }
 
-                        List<Account> discoveredAccountList = accountInfo.GetDiscoveredAccountList();
                         AddEndpointsHandler?.Invoke(this, new AddEndpointsEventArgs
                         {
                             PublicGACSEndpoint = publicGacsUrl,
                             PrivateGACSEndpoint = privateGacsUrl,
-                            FtuUrl = discoveredAccountList[0].ftuURL,
-                            DiscoveryUrl = discoveredAccountList[0].storeURL,
-                            AccountId = discoveredAccountList[0].ctxAccountId,
+                            FtuUrl = account.ftuURL,
+                            DiscoveryUrl = account.storeURL,
+                            AccountId = account.ctxAccountId,
                             GACSStoreAllowType = gacsStoreAllowType
                         });
                     }

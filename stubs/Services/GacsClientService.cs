@@ -3,8 +3,7 @@
 //
 // Service address (no fixed address; with none set, every call answers an error):
 //   GACS_SERVICE_URL          production base URL, e.g. https://gacs.example/api
-//   GACS_STAGING_SERVICE_URL  staging base URL, used when the environment asked for is staging or
-//                             Dazzle.Config.AppConfigStagingEnabled is true
+//   GACS_STAGING_SERVICE_URL  staging base URL, used when the environment asked for is staging
 // A handle remembers the base URL and the address of its discovery; the public-document and finalize
 // calls go to that base URL.
 //
@@ -121,7 +120,7 @@ namespace LibGacsClientService.Net
                 throw new GacsException(ErrorMissingArgument, "No address to discover.");
             }
 
-            bool staging = environment == GacsEnvironmentCLI.GacsEnvironmentStaging || Dazzle.Config.AppConfigStagingEnabled;
+            bool staging = environment == GacsEnvironmentCLI.GacsEnvironmentStaging;
             string baseUrl = GetServiceBaseUrl(staging);
             var query = new Dictionary<string, string> { { "address", address } };
             AddParameters(query, additionalParams);
