@@ -51,6 +51,7 @@ namespace AccountConfig
         private static IAccountConfigController _instance;
         private static IAccountMigrationController accountMigrationController;
         private static IWebToNativeAccountMigrationController webToNativeAccountMigrationController;
+        private static SessionRecording.SessionRecordingLink sessionRecordingLink;
         public static string certCommonName=string.Empty;
 
         // To raise event internally in this class for completion of AccountConfig Startup.
@@ -161,6 +162,7 @@ namespace AccountConfig
                 accountMigrationController = new AccountMigrationController(this, wpfRoot, ConfigUtils.GetAccountMigrationSettingStub(), ctxAnalytics);
                 webToNativeAccountMigrationController = new WebToNativeAccountMigrationController(this, wpfRoot, ctxAnalytics);
                 ConfigUtils.CWAShareConfigSdkInit(string.Empty);
+                sessionRecordingLink ??= SessionRecording.SessionRecordingLink.Start();
             }
             accountInfo = new AccountInfo();
             this.hostIndexControl = wpfRoot;
@@ -236,6 +238,8 @@ namespace AccountConfig
         public void Dispose()
         {
             CleanExit();
+            sessionRecordingLink?.Stop();
+            sessionRecordingLink = null;
             Dispatcher = null;
             accConfigBridge = null;
             IsAccountConfigReady = false;
