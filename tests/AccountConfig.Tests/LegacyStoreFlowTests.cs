@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AccountConfigLib;
 using AccountConfig;
 using Dazzle;
 using Newtonsoft.Json;
@@ -121,6 +124,42 @@ namespace AccountConfig.Tests
                 }
             }
             Assert.Equal("", AccountConfigController.certCommonName);
+        }
+
+        [Fact]
+        public void WithGacsTheSelectedAccountsDiscoveryGivesItsOwnEndpoints()
+        {
+            string id = "gacs-pick-" + Guid.NewGuid();
+            AddEndpointsEventArgs endpoints = null;
+            EventHandler onEndpoints = (s, e) => endpoints = (AddEndpointsEventArgs)e;
+            bool before = Config.IsAuthenticatedGlobalAppConfigServiceEnabled;
+            Config.IsAuthenticatedGlobalAppConfigServiceEnabled = true;
+            AccountConfigController.AddEndpointsHandler += onEndpoints;
+            try
+            {
+                host.Controller.ProcessAccountInfoFromReceiver("{\"selectedAccountId\":\"pick-b\",\"accounts\":[{\"ctxAccountId\":\"pick-a\",\"storeURL\":\"https://pick-a.example\",\"ftuURL\":\"https://pick-a.example/ftu\"},{\"ctxAccountId\":\"pick-b\",\"storeURL\":\"https://pick-b.example\",\"ftuURL\":\"https://pick-b.example/ftu\"}]}");
+                Task answered = Task.Run(() => host.Controller.HandleConfigCRResponse(0, id));
+
+                string[] discovery = SpinUntilDiscoveryOf("https://pick-b.example");
+                host.Page.onPerformGACSDiscoveryComplete(discovery[0], "{\"status\":0,\"payload\":{\"StoreUrls\":[{\"isSelected\":true,\"settingsAvailability\":\"settingsAvailable\",\"gacsStoreAllowType\":\"multiple\"}],\"GacsSettingsEndpoints\":{\"publicEndPoint\":{\"url\":\"https://pick-b.example/gacs\"}}}}");
+
+                Assert.True(answered.Wait(10000));
+                Assert.Equal(0, (int)JObject.Parse(host.WaitFor("onLegacyStoreComplete", id)[1])["status"]);
+                Assert.Equal(new[] { "pick-b", "https://pick-b.example", "https://pick-b.example/ftu", "https://pick-b.example/gacs" }, new[] { endpoints.AccountId, endpoints.DiscoveryUrl, endpoints.FtuUrl, endpoints.PublicGACSEndpoint });
+            }
+            finally
+            {
+                AccountConfigController.AddEndpointsHandler -= onEndpoints;
+                Config.IsAuthenticatedGlobalAppConfigServiceEnabled = before;
+            }
+        }
+
+        private string[] SpinUntilDiscoveryOf(string address)
+        {
+            string[] found = null;
+            SpinWait.SpinUntil(() => (found = host.Calls("performGACSDiscovery").Select(c => c.Split('|')).LastOrDefault(c => c[1].Contains(address))) != null, 10000);
+            Assert.NotNull(found);
+            return found;
         }
 
         [Fact]
