@@ -133,7 +133,7 @@ namespace AccountConfig.Tests
         }
 
         [Fact]
-        public void SignedSettingsAndCertificatesFromAnUntrustedCaAreAnsweredAsNotValid()
+        public void SignaturesAndCertificatesAreValidOnlyWhileTheirCaIsTrustedAndThePayloadUnchanged()
         {
             const string payload = "{\"settings\":\"h20\"}";
             ECDsa caKey = ECDsa.Create();
@@ -146,15 +146,36 @@ namespace AccountConfig.Tests
             CmsSigner signer = new CmsSigner(leaf);
             signer.Certificates.Add(ca);
             cms.ComputeSignature(signer);
-            string signed = JsonConvert.SerializeObject(new { signature = Convert.ToBase64String(cms.Encode()), payload });
+            string signature = Convert.ToBase64String(cms.Encode());
+            string signed = JsonConvert.SerializeObject(new { signature, payload });
+            string tampered = JsonConvert.SerializeObject(new { signature, payload = payload.Replace("h20", "h2O") });
+            const string valid = """{"status":0,"payload":{"isValid":true}}""";
+            const string notValid = """{"status":0,"payload":{"isValid":false}}""";
 
-            host.Page.validateConfigSettings("h20-settings", signed);
-            host.Page.validatePublicCertChain("h20-cert", Convert.ToBase64String(leaf.RawData));
-            host.Page.validateCertChainAndPayload("h20-chain", signed);
+            host.Page.validateCertChainAndPayload("h20-untrusted", signed);
+            Assert.Equal(notValid, host.WaitFor("onValidateCertChainAndPayloadComplete", "h20-untrusted")[1]);
 
-            Assert.Equal("""{"status":0,"payload":{"isValid":false}}""", host.WaitFor("onValidateConfigSettingsComplete", "h20-settings")[1]);
-            Assert.Equal("""{"status":0,"payload":{"isValid":false}}""", host.WaitFor("onValidatePublicCertChainComplete", "h20-cert")[1]);
-            Assert.Equal("""{"status":0,"payload":{"isValid":false}}""", host.WaitFor("onValidateCertChainAndPayloadComplete", "h20-chain")[1]);
+            using (X509Store roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                roots.Open(OpenFlags.ReadWrite);
+                roots.Add(ca);
+                try
+                {
+                    host.Page.validateConfigSettings("h20-settings", signed);
+                    host.Page.validatePublicCertChain("h20-cert", Convert.ToBase64String(leaf.RawData));
+                    host.Page.validateCertChainAndPayload("h20-chain", signed);
+                    host.Page.validateCertChainAndPayload("h20-tampered", tampered);
+
+                    Assert.Equal(valid, host.WaitFor("onValidateConfigSettingsComplete", "h20-settings")[1]);
+                    Assert.Equal(valid, host.WaitFor("onValidatePublicCertChainComplete", "h20-cert")[1]);
+                    Assert.Equal(valid, host.WaitFor("onValidateCertChainAndPayloadComplete", "h20-chain")[1]);
+                    Assert.Equal(notValid, host.WaitFor("onValidateCertChainAndPayloadComplete", "h20-tampered")[1]);
+                }
+                finally
+                {
+                    roots.Remove(ca);
+                }
+            }
         }
 
         [Theory]
