@@ -25,7 +25,7 @@ namespace AccountConfig.Tests
         [Fact]
         public void TheReceiverConfiguresTheStoreAndTheAccountThePagePicksIsTrusted()
         {
-            using (AccountFlowTrace trace = new AccountFlowTrace())
+            using (TraceCapture trace = new TraceCapture())
             {
                 host.Page.startLegacyStoreFlow("legacy-10", "{\"url\":\"https://legacy-10.example/Store\",\"type\":\"url\"}");
                 Assert.Contains("storeUrl: https://legacy-10.example/Store,", trace.WaitFor("requestId: legacy-10,"));
@@ -52,7 +52,7 @@ namespace AccountConfig.Tests
             string id = "flags-" + Guid.NewGuid();
             bool before = Config.AddHiddenStoresConfiguredByAdmin;
             Config.AddHiddenStoresConfiguredByAdmin = addHidden;
-            using (AccountFlowTrace trace = new AccountFlowTrace())
+            using (TraceCapture trace = new TraceCapture())
             {
                 try
                 {
@@ -78,7 +78,7 @@ namespace AccountConfig.Tests
             string handle = "handle-" + Guid.NewGuid();
             bool before = Config.IsCommonGacsLibraryFlowEnabled;
             Config.IsCommonGacsLibraryFlowEnabled = true;
-            using (AccountFlowTrace trace = new AccountFlowTrace())
+            using (TraceCapture trace = new TraceCapture())
             {
                 try
                 {
@@ -102,7 +102,7 @@ namespace AccountConfig.Tests
         {
             string id = "cr-" + Guid.NewGuid();
             AccountConfigController.certCommonName = commonName;
-            using (AccountFlowTrace trace = new AccountFlowTrace())
+            using (TraceCapture trace = new TraceCapture())
             {
                 host.Controller.ProcessAccountInfoFromReceiver(accountInfo);
                 host.Controller.HandleConfigCRResponse(errorStatus, id);
@@ -165,7 +165,7 @@ namespace AccountConfig.Tests
         [Fact]
         public void AnAnswerWithoutRequestIdEndsTheFlowWithoutTellingThePage()
         {
-            using (AccountFlowTrace trace = new AccountFlowTrace())
+            using (TraceCapture trace = new TraceCapture())
             {
                 host.Page.startLegacyStoreFlow("noid-10", "{\"url\":\"https://noid-10.example\"}");
                 trace.WaitFor("requestId: noid-10,");
@@ -182,7 +182,7 @@ namespace AccountConfig.Tests
         [Fact]
         public void AnEmptyAccountIdClearsTheReceiversCredentialsInsteadOfTrusting()
         {
-            using (AccountFlowTrace trace = new AccountFlowTrace())
+            using (TraceCapture trace = new TraceCapture())
             {
                 host.Page.addSelectedAccount("clear-10", "{\"ctxAccountId\":\"\"}");
 
@@ -195,7 +195,7 @@ namespace AccountConfig.Tests
         [Fact]
         public void MalformedSelectedAccountParamsAreCaughtAndNotAnswered()
         {
-            using (AccountFlowTrace trace = new AccountFlowTrace())
+            using (TraceCapture trace = new TraceCapture())
             {
                 host.Page.addSelectedAccount("bad-10", "{ctxAccountId:");
 

@@ -117,19 +117,12 @@ namespace AccountConfig.Tests
         [InlineData("{ not json", "[AccountConfigJS] Trace: Error writing AccountConfig trace")]
         public void PageTracesGoToTheUserActivityLogByCategoryOrToTheTrace(string traceInfo, string expected)
         {
-            TextWriter original = Console.Error;
-            StringWriter captured = new StringWriter();
-            Console.SetError(captured);
-            try
+            using (TraceCapture trace = new TraceCapture())
             {
                 host.Page.writeTrace(traceInfo);
-            }
-            finally
-            {
-                Console.SetError(original);
-            }
 
-            Assert.Contains(string.Format(expected, Config.SupportabilityPrefix), captured.ToString());
+                Assert.Contains(string.Format(expected, Config.SupportabilityPrefix), trace.Text);
+            }
         }
 
         [Fact]
