@@ -177,9 +177,8 @@ namespace AccountConfig.Tests
         [InlineData("{ not json", "[]")]
         public void HybridGacsStoresAreListedForThePageAndAMalformedFileListsNone(string file, string stores)
         {
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Obrotro\Receiver\Storage", "cwa_hybrid_gacs.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, file);
+            Directory.CreateDirectory(GacsState.Storage);
+            File.WriteAllText(Path.Combine(GacsState.Storage, "cwa_hybrid_gacs.json"), file);
             try
             {
                 string id = "h22-" + Guid.NewGuid();

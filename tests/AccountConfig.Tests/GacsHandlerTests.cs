@@ -31,6 +31,7 @@ namespace AccountConfig.Tests
         {
             var store = new StoreProvider { ServiceRecordId = "g33-onprem", ConfigURL = "https://sf33.g.test/Obrotro/S33", StoreName = "S33", CloudAccount = false, GatewayUrl = "https://gw33.g.test/gw", RequiresClientAuthentication = true };
             bool wasEnabled = GacsState.Enable(store);
+            GacsState.Delete("gw33.g.test.json");
             var page = new DiscoveryPage(host, new Dictionary<string, string> { { "https://gw33.g.test:443", DiscoveryPage.Payload("single") } });
             try
             {
@@ -116,6 +117,7 @@ namespace AccountConfig.Tests
             var cloud = new StoreProvider { ServiceRecordId = "g34-cloud", ConfigURL = "https://c34.g.test", CloudAccount = true };
             string[] files = { "sf34.g.test-S34.json", "gw34.g.test.json", "c34.g.test.json" };
             bool wasEnabled = GacsState.Enable(onPrem, cloud);
+            GacsState.Delete(files);
             var page = new DiscoveryPage(host, new Dictionary<string, string>
             {
                 { onPrem.ConfigURL, DiscoveryPage.Payload(null) },
@@ -154,7 +156,7 @@ namespace AccountConfig.Tests
             }
             finally
             {
-                File.Delete(path);
+                GacsState.Delete(file);
             }
         }
 
@@ -163,6 +165,7 @@ namespace AccountConfig.Tests
         [InlineData("sig35", " ")]
         public void DiscoveryWithoutSignatureOrResponseIsNotFiled(string signature, string rawResponse)
         {
+            GacsState.Delete("m35.g.test.json");
             GacsHandler.WriteGacsDiscoveryResponse(new GacsDiscoveryModel { Address = "https://m35.g.test", Signature = signature, RawDiscoveryResponse = rawResponse });
 
             Assert.False(File.Exists(Path.Combine(GacsState.Storage, "m35.g.test.json")));
@@ -184,8 +187,7 @@ namespace AccountConfig.Tests
             }
             finally
             {
-                File.Delete(GacsState.AdminSettingsFile);
-                File.Delete(Path.Combine(GacsState.Storage, "s35.g.test-S.json"));
+                GacsState.Delete("config_from_admin.json", "s35.g.test-S.json");
             }
         }
 

@@ -55,9 +55,21 @@ namespace AccountConfig.Tests
             }
 
             Stores.Clear();
+            Delete(files);
+        }
+
+        /// <summary>
+        /// Deletes these files from the storage folder, which a machine that never ran the project
+        /// does not have.
+        /// </summary>
+        public static void Delete(params string[] files)
+        {
             foreach (string file in files)
             {
-                File.Delete(Path.Combine(Storage, file));
+                if (Directory.Exists(Storage))
+                {
+                    File.Delete(Path.Combine(Storage, file));
+                }
             }
         }
     }

@@ -105,7 +105,7 @@ namespace AccountConfig.Tests
         public void PreAuthSettingsAreNotStoredFor404OrPrivate(bool isPrivate, int status, int requests)
         {
             bool wasEnabled = GacsState.Enable();
-            File.Delete(GacsState.AdminSettingsFile);
+            GacsState.Delete("config_from_admin.json");
             using (var server = new LocalServer())
             {
                 server.Answer("/settings", status, "{}");
