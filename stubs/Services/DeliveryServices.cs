@@ -1,6 +1,7 @@
 // Stand-in for the delivery-services web services (Dazzle.DeliveryServicesClient.DeliveryServices): no
 // sign-in happens here, so nothing is added to a request; each request really goes out with HttpClient
-// (method, headers, content) and the "secondary token" is what the server answered.
+// (method, headers, content). The "secondary token" is the server's answer to the request that obtained
+// it; the set keeps it and hands it back with its later requests.
 using System;
 using System.Net;
 using System.Text;
@@ -25,6 +26,8 @@ namespace Dazzle.DeliveryServicesClient.DeliveryServices
     {
         private readonly IAuthenticatingDeliveryWebService webService;
 
+        private string secondaryToken;
+
         public DeliveryServicesSet(IAuthenticatingDeliveryWebService webService)
         {
             this.webService = webService ?? throw new ArgumentNullException(nameof(webService));
@@ -33,12 +36,23 @@ namespace Dazzle.DeliveryServicesClient.DeliveryServices
         public DSWebResponse GetSecondaryToken(DSWebRequest request, bool forceAuthentication, out string token)
         {
             Tracer.Web.Trace("GetSecondaryToken: asking the server for a secondary token.");
-            return webService.SendAndReceiveWithToken(request, forceAuthentication, out token);
+            DSWebResponse response = webService.SendAndReceiveWithToken(request, forceAuthentication, out token);
+            secondaryToken = token;
+            return response;
         }
 
+        /// <summary>
+        /// Hands back the token the set holds; a first request on a set that holds none obtains it.
+        /// </summary>
         public DSWebResponse SendReceiveWithToken(DSWebRequest request, bool forceAuthentication, out string token)
         {
-            return webService.SendAndReceiveWithToken(request, forceAuthentication, out token);
+            if (string.IsNullOrEmpty(secondaryToken))
+            {
+                return GetSecondaryToken(request, forceAuthentication, out token);
+            }
+
+            token = secondaryToken;
+            return webService.SendAndReceiveWithToken(request, forceAuthentication, out _);
         }
     }
 

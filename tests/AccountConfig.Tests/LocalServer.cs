@@ -12,12 +12,12 @@ namespace AccountConfig.Tests
 {
     /// <summary>
     /// The test's own HTTP server on a free 127.0.0.1 port: it records each request and answers the
-    /// status and body set for its path (404 for any other).
+    /// status and body set for its path, or given for the request (404 for any other path).
     /// </summary>
     public sealed class LocalServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
-        private readonly Dictionary<string, (int Status, string Body)> answers = new Dictionary<string, (int, string)>();
+        private readonly Dictionary<string, Func<Request, (int Status, string Body)>> answers = new Dictionary<string, Func<Request, (int, string)>>();
         private readonly List<Request> requests = new List<Request>();
         private bool isGacsService;
         private string savedGacsServiceUrl;
@@ -42,9 +42,14 @@ namespace AccountConfig.Tests
 
         public void Answer(string path, int status, string body)
         {
+            Answer(path, request => (status, body));
+        }
+
+        public void Answer(string path, Func<Request, (int Status, string Body)> answer)
+        {
             lock (answers)
             {
-                answers[path] = (status, body);
+                answers[path] = answer;
             }
         }
 
@@ -108,7 +113,7 @@ namespace AccountConfig.Tests
 
                 lock (answers)
                 {
-                    answer = answers.TryGetValue(request.Path, out var found) ? found : (404, string.Empty);
+                    answer = answers.TryGetValue(request.Path, out var found) ? found(request) : (404, string.Empty);
                 }
 
                 byte[] body = Encoding.UTF8.GetBytes(answer.Body);
