@@ -28,12 +28,13 @@ namespace AccountConfigHost
     {
         private static readonly ManualResetEventSlim pageCalled = new ManualResetEventSlim();
 
-        // The host's commands and how many arguments each takes; any other word names a bridge method.
+        // The host's commands and how many arguments each takes (receiver takes a fourth, optional
+        // one); any other word names a bridge method.
         private static readonly Dictionary<string, int> hostCommands = new Dictionary<string, int>
         {
             { "receiver", 3 }, { "event", 2 }, { "addwithoutui", 1 }, { "initdata", 0 }, { "refresh", 2 },
             { "gacsdiscovery", 2 }, { "networklocation", 1 }, { "migrate", 2 }, { "migrationcheck", 0 },
-            { "postauth", 1 }, { "set", 2 }, { "stores", 0 }, { "quit", 0 }
+            { "postauth", 1 }, { "set", 2 }, { "store", 3 }, { "stores", 0 }, { "addaccountflow", 0 }, { "view", 1 }, { "quit", 0 }
         };
 
         private static readonly Dictionary<string, Type> eventTypes = new Dictionary<string, Type>
@@ -58,6 +59,8 @@ namespace AccountConfigHost
             webView.ScriptCalled += (name, callArgs) => pageCalled.Set();
             controller = new AccountConfigController(window, webView, webView);
             StoreListHandlers.Subscribe(controller);
+            EventManager.Register("AddAccountWindowDisplayed", (s, e) => Console.WriteLine("host: AddAccountWindowDisplayed at " + ((AddAccountWindowDisplayedEventArgs)e).Timestamp.ToString("s")));
+            EventManager.Register("AddAccountFlowStarted", (s, e) => Console.WriteLine("host: AddAccountFlowStarted at " + ((AddAccountFlowStartedEventArgs)e).Timestamp.ToString("s")));
             CtxUtilsLoggerCLI.RegisterLoggerDelegate(new SimpleLoggerDelegate());
             GacsHandler.Register(GlobalState.Instance.Providers);
             GacsHandler.FetchSettingsAndStartTimers();
@@ -77,7 +80,7 @@ namespace AccountConfigHost
                     }
                     command = words[0];
                     string[] commandArgs = words.Skip(1).ToArray();
-                    if (hostCommands.TryGetValue(command, out int count) && count != commandArgs.Length)
+                    if (hostCommands.TryGetValue(command, out int count) && count != commandArgs.Length && !(command == "receiver" && commandArgs.Length == 4))
                     {
                         Console.WriteLine(command + ": takes " + count + " argument(s), got " + commandArgs.Length);
                         continue;
@@ -104,6 +107,11 @@ namespace AccountConfigHost
             {
                 case "receiver":
                     controller.ProcessAccountInfoFromReceiver(args[1]);
+                    if (args.Length > 3)
+                    {
+                        // The certificate's common name, which the host sets for a certificate warning.
+                        AccountConfigController.certCommonName = args[3];
+                    }
                     controller.HandleConfigCRResponse(int.Parse(args[0]), args[2]);
                     break;
                 case "event":
@@ -137,8 +145,17 @@ namespace AccountConfigHost
                 case "set":
                     SetConfig(args[0], args[1]);
                     break;
+                case "store":
+                    SetStore(args[0], args[1], args[2]);
+                    break;
                 case "stores":
                     PrintStores();
+                    break;
+                case "addaccountflow":
+                    controller.StartAddAccountFlow();
+                    break;
+                case "view":
+                    controller.SwitchView(args[0]);
                     break;
                 default:
                     CallBridge(command, args);
@@ -219,8 +236,32 @@ namespace AccountConfigHost
                 Console.WriteLine("set: no setting " + name);
                 return;
             }
-            setting.SetValue(target, Convert.ChangeType(value, setting.PropertyType));
+            setting.SetValue(target, ChangeType(value, setting.PropertyType));
             Console.WriteLine("set: " + name + " = " + setting.GetValue(target));
+        }
+
+        /// <summary>
+        /// A settable property of a listed store, found by its service record id.
+        /// </summary>
+        private static void SetStore(string serviceRecordId, string name, string value)
+        {
+            StoreProvider store = GlobalState.Instance.FindByServiceRecordId(serviceRecordId);
+            PropertyInfo property = store?.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
+            if (property == null || !property.CanWrite)
+            {
+                Console.WriteLine("store: no store " + serviceRecordId + " with a settable " + name);
+                return;
+            }
+            property.SetValue(store, ChangeType(value, property.PropertyType));
+            Console.WriteLine("store: " + store + " " + name + " = " + property.GetValue(store));
+        }
+
+        /// <summary>
+        /// The value as the type, or as the type a nullable one holds.
+        /// </summary>
+        private static object ChangeType(string value, Type type)
+        {
+            return Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type);
         }
 
         private static void PrintStores()

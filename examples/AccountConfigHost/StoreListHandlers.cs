@@ -93,12 +93,13 @@ namespace AccountConfigHost
         }
 
         /// <summary>
-        /// A store found by email or URL discovery: listed, not switched to, no answer.
+        /// A store found by email or URL discovery: listed, not switched to, no answer. Its service
+        /// record id holds "dummySRID", by which the module tells placeholders from real stores.
         /// </summary>
         private static void CreateDummy(object sender, EventArgs e)
         {
             CreateDummyProviderArgs args = (CreateDummyProviderArgs)e;
-            StoreProvider store = NewStore(new StoreProvider(), args.storeUrl, null, null, args.gacsStoreAllowType);
+            StoreProvider store = NewStore(new StoreProvider(), args.storeUrl, "dummySRID-" + Guid.NewGuid(), null, args.gacsStoreAllowType);
             store.SetPublicGACSSettingsEndpoint(args.publicGACSEndpoint);
             store.SetPrivateGACSSettingsEndpoint(args.privateGACSEndpoint);
             Add(store, false, ErrorStatus.AddOnPremAccountException);
