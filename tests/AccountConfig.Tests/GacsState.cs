@@ -64,12 +64,14 @@ namespace AccountConfig.Tests
         /// </summary>
         public static void Delete(params string[] files)
         {
+            if (!Directory.Exists(Storage))
+            {
+                return;
+            }
+
             foreach (string file in files)
             {
-                if (Directory.Exists(Storage))
-                {
-                    File.Delete(Path.Combine(Storage, file));
-                }
+                File.Delete(Path.Combine(Storage, file));
             }
         }
     }
