@@ -207,10 +207,11 @@ namespace AccountConfig
             }
             catch (Exception ex)
             {
-                // The raw input is written to the log so malformed requests can be diagnosed. In
-                // this path onFetchComplete is never sent for this id.
+                // The raw input is written to the log so malformed requests can be diagnosed. The
+                // page is answered with a failure for this id.
                 Tracer.AccountConfig.Error($"Exception while deserializing input json: {inputJSON} into dictionary: {ex}");
-                throw new Exception("Invalid input");
+                SendtoAccountConfig("onFetchComplete", id, JsonConvert.SerializeObject(AccountConfigCallbackResponse.GenerateFailureCallbackPayload((int)ErrorStatus.DefaultAppConfigError, "Invalid input", string.Empty)));
+                return;
             }
             // The callback is sent only after the fetch completes. Because the method is async
             // void, the page's call returns before then.

@@ -1082,12 +1082,16 @@ namespace AccountConfig
 
         /// <summary>
         /// Blocks until the web view answers through OnPerformGACSDiscoveryComplete; returns null
-        /// on failure or exception.
+        /// after CleanExit, on failure or exception.
         /// </summary>
         public PerformGACSDiscoveryResponse PerformGACSDiscovery(string id, string address, string transactionId = "")
         {
             try
             {
+                if (IsShuttingDown)
+                {
+                    return null;
+                }
                 Tracer.AccountConfig.Trace("Performing GACS Discovery for address: " + address);
                 var context = new AccountConfigRequestContext(true);
                 requestMap.TryAdd(id, context);
@@ -1120,6 +1124,11 @@ namespace AccountConfig
         {
             try
             {
+                // As in PerformGACSDiscovery, no request is sent after CleanExit.
+                if (IsShuttingDown)
+                {
+                    return null;
+                }
                 Tracer.AccountConfig.Trace("GetNetworkLocation for url: " + url);
                 // A fresh GUID keys the wait so concurrent lookups do not collide.
                 var id = Guid.NewGuid().ToString();

@@ -194,11 +194,11 @@ namespace AccountConfig
 
             parentInstance.StartCustomPortalFlowCallback(sender, e);
 
-            // The task waits up to TimeoutForTestExecution. It throws only when the task has
-            // faulted, so a plain timeout returns without an error.
-            if (taskCompletionSources[AccountConfigController.TaskCompletionSourceKeys.CUSTOMPORTAL].Task.Wait(TimeoutForTestExecution))
+            // The task waits up to TimeoutForTestExecution for a completion from elsewhere, and is
+            // completed here when none came. Wait throws when the task has faulted.
+            if (!taskCompletionSources[AccountConfigController.TaskCompletionSourceKeys.CUSTOMPORTAL].Task.Wait(TimeoutForTestExecution))
             {
-                taskCompletionSources[AccountConfigController.TaskCompletionSourceKeys.CUSTOMPORTAL].SetResult("StartCustomPortalFlow");
+                taskCompletionSources[AccountConfigController.TaskCompletionSourceKeys.CUSTOMPORTAL].TrySetResult("StartCustomPortalFlow");
             }
             else if (taskCompletionSources[AccountConfigController.TaskCompletionSourceKeys.CUSTOMPORTAL].Task.Exception != null)
             {

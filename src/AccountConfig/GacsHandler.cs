@@ -161,9 +161,11 @@ namespace AccountConfig
 
                 var timerIntervalInMS = GacsRegistryUtility.GetGacsDiscoveryRefreshIntervalInMS();
                 discoveryTimer = new Timer(timerIntervalInMS);
+                // The timer keeps the interval, so a tick forces the refresh: each refresh stamps
+                // its time after its tick, and checking that time would skip every other tick.
                 discoveryTimer.Elapsed += (s, e) =>
                 {
-                    UpdateGACSSettingsEndpointsForAllStores();
+                    UpdateGACSSettingsEndpointsForAllStores(true);
                 };
 
                 discoveryTimer.Start();
@@ -393,8 +395,6 @@ namespace AccountConfig
                 var elapsedTimeInMS = (currentTime - lastGacsDiscoveryRefreshTime).TotalMilliseconds;
 
                 Tracer.GACS.Trace($"Force sync Gacs discovery endpoints: {forceSync}, current time: {currentTime}, last GACS discovery refresh time: {lastGacsDiscoveryRefreshTime}, elapsed time: {elapsedTimeInMS / 1000d} seconds.");
-                // The timer fires at this same interval, so a tick that comes slightly early after
-                // a manual refresh gets skipped.
                 if (!forceSync && elapsedTimeInMS < gacsDiscoveryRefreshInterval)
                 {
                     Tracer.GACS.Trace("Avoid doing GACS discovery refresh now as elapsed time is less than periodic discovery refresh time.");
@@ -1519,9 +1519,10 @@ namespace AccountConfig
 
                 var timerIntervalInMS = GacsRegistryUtility.GetGacsSettingsFetchIntervalInMS();
                 settingsTimer = new Timer(timerIntervalInMS);
+                // As with the discovery timer, the tick itself keeps the interval.
                 settingsTimer.Elapsed += (s, e) =>
                 {
-                    ValidateAndFetchGacsSettings();
+                    ValidateAndFetchGacsSettings(true);
                 };
 
                 settingsTimer.Start();

@@ -243,8 +243,8 @@ namespace AccountConfig
                 {
                     if (key != null)
                     {
-                        // Local time is used with the same format that GetLastUpdatedTime parses.
-                        string currentTime = DateTime.Now.ToString(DateTimeFormat);
+                        // Local time is used with the same format and culture that GetLastUpdatedTime parses.
+                        string currentTime = DateTime.Now.ToString(DateTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
                         key.SetValue(valueName, currentTime, RegistryValueKind.String);
                         key.Close();
                         Tracer.DServices.Trace(valueName + " update to " + currentTime + ".");

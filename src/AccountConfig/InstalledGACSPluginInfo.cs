@@ -169,8 +169,9 @@ namespace AccountConfig
                 }
                 if (string.IsNullOrWhiteSpace(sVersion))
                 {
-                    // This replaces the reference to the HKLM key without closing it. Only the
-                    // last key opened is closed in finally.
+                    // The HKLM key is closed before the HKCU key takes its place; finally closes
+                    // the last one.
+                    key?.Close();
                     key = Registry.CurrentUser.OpenSubKey(installDetectRuleInfo[1]);
                     if (key != null)
                     {

@@ -312,22 +312,17 @@ namespace AccountMigration
         {
             if (currentProvider != null && (currentProvider.IsCloudAccount() == true))
             {
+                string currentHostName = new Uri(currentProvider.ConfigURL).Host;
                 IProvider? p1 = providers.FirstOrDefault(p => (p.WSMigrationStatus == WSMigrationState.Enabled) &&
-                                                              (string.IsNullOrWhiteSpace(p.WSMigrationUrl) == false));
+                                                              (string.IsNullOrWhiteSpace(p.WSMigrationUrl) == false) &&
+                                                              (new Uri(p.WSMigrationUrl!).Host == currentHostName));
                 if (p1 != null)
                 {
-                    string wsUrl = p1.WSMigrationUrl!;
-                    string currentHostName = new Uri(currentProvider.ConfigURL).Host;
-                    string p1Host = new Uri(wsUrl).Host;
+                    Tracer.AccountMigration.Trace("Additional Onboading screen is required.");
+                    //Update the state in memory
+                    p1.WSMigrationStatus = WSMigrationState.OnboardingScreenPending;
 
-                    if (currentHostName == p1Host)
-                    {
-                        Tracer.AccountMigration.Trace("Additional Onboading screen is required.");
-                        //Update the state in memory
-                        p1.WSMigrationStatus = WSMigrationState.OnboardingScreenPending;
-
-                        return true;
-                    }
+                    return true;
                 }
             }
 

@@ -79,9 +79,9 @@ namespace WebToNativeMigration
                 // Invoked without a null check, so a subscriber must be attached before a matching
                 // store is found.
                 ExitLoginPage.Invoke(this, new EventArgs());
-                // The current store is kept when its config URL already equals the store URL;
+                // The current store is kept when it is the store found (by store URL or gateway);
                 // otherwise the switch is requested.
-                if (string.Equals(state.CurrentProvider.ConfigURL.ToLowerInvariant(), storeUrl, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(state.CurrentProvider.ConfigURL.TrimEnd('/'), provider.ConfigURL.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
                 {
                     Tracer.WebToNativeAccountMigration.AOLogUserActivityInfo(Dazzle.Config.SupportabilityPrefix + Dazzle.Config.SupportabilityNativeAppMandate + $" Current store has same config url: " + state.CurrentProvider.ConfigURL);
                     Tracer.WebToNativeAccountMigration.Trace("Current provider has same config url: " + state.CurrentProvider.ConfigURL);

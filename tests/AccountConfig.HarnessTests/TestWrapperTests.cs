@@ -41,6 +41,13 @@ namespace AccountConfig.HarnessTests
             Assert.Equal("all", (string)JObject.Parse(calls.Single(c => c.Name == "onGetAccountsComplete" && c.Args[0] == "h-45").Args[1])["payload"][0]["storeID"]);
             Assert.Equal("https://c45.g.test", AccountConfigControllerTestWrapper.argsToAddCloudProvider.FTUUrl);
             Assert.Equal(0, (int)JObject.Parse(calls.Single(c => c.Name == "onCloudStoreComplete" && c.Args[0] == "h-45-cloud").Args[1])["status"]);
+
+            // A discovered web store reaches the custom portal handler, which completes its source.
+            AccountConfigControllerTestWrapper.SetTaskCompletionSource(AccountConfigController.TaskCompletionSourceKeys.CUSTOMPORTAL, new TaskCompletionSource<string>());
+            wrapper.SetAddressDiscoveredStoreUrlsV2("{\"address\":\"user@h45.test\",\"storeUrls\":[{\"type\":\"allowedWebStoreURL\",\"storeUrl\":\"https://w45.g.test\",\"settingsAvailability\":\"\"}]}");
+
+            Assert.Equal("https://w45.g.test", AccountConfigControllerTestWrapper.argsToAddCustomPortalProvider.Url);
+            Assert.True(AccountConfigControllerTestWrapper.taskCompletionSources[AccountConfigController.TaskCompletionSourceKeys.CUSTOMPORTAL].Task.IsCompletedSuccessfully);
         }
     }
 }

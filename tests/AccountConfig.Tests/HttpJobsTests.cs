@@ -149,6 +149,12 @@ namespace AccountConfig.Tests
             JObject answer = JObject.Parse(host.WaitFor("onFetchComplete", "g-29-empty")[1]);
             Assert.Equal(2, (int)answer["status"]);
             Assert.NotNull(answer["payload"]["errorCode"]);
+
+            host.Page.fetch("g-29-malformed", "{\"url\"");
+
+            JObject malformed = JObject.Parse(host.WaitFor("onFetchComplete", "g-29-malformed")[1]);
+            Assert.Equal(1, (int)malformed["status"]);
+            Assert.Equal("Invalid input", (string)malformed["payload"]["errorDescription"]);
         }
 
         [Fact]
@@ -193,22 +199,26 @@ namespace AccountConfig.Tests
             {
                 server.Answer("/gacs/discovery", 200, DiscoveryDocument);
                 server.Answer("/gacs/public", 200, "{\"settingsPayload\":{\"a\":1},\"settingType\":\"app\",\"requiresClientAuthentication\":false,\"customerId\":\"cust40\"}");
-                server.Answer("/gacs/finalize", 200, "{\"handle\":\"final-40\"}");
+                server.Answer("/gacs/finalize", request => (200, "{\"handle\":\"final-" + JObject.Parse(request.Body)["storeType"] + "\"}"));
                 host.Page.getAppConfigDiscoveryDocument("g-40", "{\"address\":\"user@g40.test\"}");
                 string handle = (string)JObject.Parse(host.WaitFor("onGetAppConfigDiscoveryDocumentComplete", "g-40")[1])["payload"]["gacsClientHandle"]["id"];
                 var store = new StoreProvider { ServiceRecordId = "g40-srid", ConfigURL = "https://c40.g.test", CloudAccount = true };
+                var onPremStore = new StoreProvider { ServiceRecordId = "g40-onprem", ConfigURL = "https://sf40.g.test/Store", CloudAccount = false };
 
                 GacsApiManager.SetGacsHandle("g40-srid", " ");
                 Assert.Null(GacsApiManager.GetGacsHandle(store));
                 GacsApiManager.SetGacsHandle("https://C40.g.test", handle);
+                GacsApiManager.SetGacsHandle("g40-onprem", handle);
                 Assert.Equal(handle, GacsApiManager.GetGacsHandle(store).HandleString);
 
-                GacsApiManager.TryFetchPublicDocumentWithGacsClient(handle, new StoreInfo { serviceRecordId = "g40-srid", configUrl = store.ConfigURL, authDomain = "dom40" }, store, true);
+                // The two fetch and finalize sequences overlap; each finalizes its own store.
+                GacsApiManager.TryFetchPublicDocumentWithGacsClient(handle, new StoreInfo { serviceRecordId = "g40-srid", configUrl = store.ConfigURL, authDomain = "dom40" }, store);
+                GacsApiManager.TryFetchPublicDocumentWithGacsClient(handle, new StoreInfo { serviceRecordId = "g40-onprem", configUrl = onPremStore.ConfigURL }, onPremStore, true);
 
-                Assert.True(SpinWait.SpinUntil(() => store.GacsClientHandle?.HandleString == "final-40", 5000), "the configuration was not finalized");
-                NameValueCollection query = server.RequestsTo("/gacs/public").Single().Query;
+                Assert.True(SpinWait.SpinUntil(() => store.GacsClientHandle?.HandleString == "final-workspace" && onPremStore.GacsClientHandle?.HandleString == "final-gateway", 5000), "each store was not finalized with its own store type");
+                NameValueCollection query = server.RequestsTo("/gacs/public").Single(r => r.Query["configUrl"] == store.ConfigURL).Query;
                 Assert.Equal("user@g40.test workspace https://c40.g.test dom40", string.Join(" ", query["address"], query["storeType"], query["configUrl"], query["authDomain"]));
-                Assert.Equal("dummy-user", (string)JObject.Parse(server.RequestsTo("/gacs/finalize").Single().Body)["userId"]);
+                Assert.Equal("dummy-user", (string)JObject.Parse(server.RequestsTo("/gacs/finalize").First().Body)["userId"]);
             }
         }
 

@@ -4,6 +4,7 @@ using Dazzle.Logger;
 using LibGacsClientService.Net;
 using Microsoft.Win32;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -28,21 +29,13 @@ namespace AccountConfig.GACS
         /// Maps a service record id or config URL to a handle string. Keys compare
         /// case-insensitively, so ids or URLs differing only in case share one handle.
         /// </summary>
-        private static Dictionary<string, string> GacsHandlesDict = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private static ConcurrentDictionary<string, string> GacsHandlesDict = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Maps a handle string to the client handle object returned by a discovery fetch or a
         /// finalize step. Entries are only added or overwritten, never removed.
         /// </summary>
-        private static Dictionary<string, IGacsClientHandleCLI> GacsHandleStringToGacsHandleObjDict = new Dictionary<string, IGacsClientHandleCLI>(StringComparer.OrdinalIgnoreCase);
-
-        /// <summary>
-        /// Shared across all calls: the last provider passed to
-        /// TryFetchPublicDocumentWithGacsClient or GetGacsHandleString is the one the callbacks and
-        /// CreateGacsStore read, so overlapping requests for different providers see whichever was
-        /// set last.
-        /// </summary>
-        private static Dazzle.Model.IProvider currentProvider;
+        private static ConcurrentDictionary<string, IGacsClientHandleCLI> GacsHandleStringToGacsHandleObjDict = new ConcurrentDictionary<string, IGacsClientHandleCLI>(StringComparer.OrdinalIgnoreCase);
 
         #region GACS Api calls
 
@@ -136,12 +129,14 @@ namespace AccountConfig.GACS
                     // error branch.
                     if (result.IsSuccess && result.Document != null)
                     {
-                        // Dereferences ClientHandle without a null check, so a null handle throws
-                        // here and is reported through the catch, even though the payload below
-                        // allows for null.
-                        GacsHandleStringToGacsHandleObjDict[result.ClientHandle.HandleString] = result.ClientHandle;
+                        // A result without a handle is still a document; the payload below allows
+                        // for a null handle.
+                        if (result.ClientHandle != null)
+                        {
+                            GacsHandleStringToGacsHandleObjDict[result.ClientHandle.HandleString] = result.ClientHandle;
+                        }
 
-                        Dazzle.Log.LogInfoWithAOT(Tracer.GACS, Dazzle.Config.SupportabilityGACS, $"GetAppConfigDiscoveryDocument: GACS discovery document fetched for address ({address}): {result.ClientHandle.HandleString}");
+                        Dazzle.Log.LogInfoWithAOT(Tracer.GACS, Dazzle.Config.SupportabilityGACS, $"GetAppConfigDiscoveryDocument: GACS discovery document fetched for address ({address}): {result.ClientHandle?.HandleString}");
 
                         var callbackPayload = new GetAppConfigDiscoveryDocumentCallbackPayload
                         {
@@ -236,8 +231,8 @@ namespace AccountConfig.GACS
         }
 
         /// <summary>
-        /// A null service or an exception from the call is only logged; the callback is then never
-        /// run, and no completion reaches the bridge from this method.
+        /// A null service is only logged and the callback is then never run. An exception from the
+        /// call is logged and thrown on, so the caller can report the failure.
         /// </summary>
         public static void CallAsyncFetchDiscoveryDocument(string address, GacsFetchDiscoveryDocumentCallbackCLI callback)
         {
@@ -265,6 +260,7 @@ namespace AccountConfig.GACS
             {
                 Dazzle.Log.LogErrorWithAOT(Tracer.GACS, Dazzle.Config.SupportabilityGACS,
                     $"Failed to call GACS AsyncFetchDiscoveryDocument for address: {address}", ex);
+                throw;
             }
         }
 
@@ -302,17 +298,16 @@ namespace AccountConfig.GACS
         }
 
         /// <summary>
-        /// The provider becomes the shared current provider before any check, and its handle is
-        /// filled from the lookup tables when unset. With waitForCompletion set, the calling thread
-        /// blocks for up to 10 seconds for the callback.
+        /// The provider's handle is filled from the lookup tables when unset, and the provider is
+        /// handed on to the callbacks. With waitForCompletion set, the calling thread blocks for up
+        /// to 10 seconds for the callback.
         /// </summary>
         public static void TryFetchPublicDocumentWithGacsClient(string gacsClientHandleString, StoreInfo gacsStoreInfo, Dazzle.Model.IProvider provider, bool waitForCompletion = false)
         {
-            currentProvider = provider;
             ManualResetEventSlim completionEvent = null;
             // The fetch uses the provider's handle object, not gacsClientHandleString; that string
             // is only checked for presence and used in logs.
-            currentProvider.GacsClientHandle ??= GetGacsHandle(currentProvider);
+            provider.GacsClientHandle ??= GetGacsHandle(provider);
 
             if (gacsClientService == null)
             {
@@ -341,14 +336,14 @@ namespace AccountConfig.GACS
 
                 // Built before the null check below, so a null store still runs the callback
                 // construction but returns before any service call.
-                var store = CreateGacsStore(gacsStoreInfo);
+                var store = CreateGacsStore(gacsStoreInfo, provider);
                 var additionalParameters = new Dictionary<string, string>(); // Optional parameters
                 var userInfo = new Shared.LoginInfo()
                 {
                     configUrl = gacsStoreInfo.configUrl,
                     authDomain = gacsStoreInfo.authDomain,
                     privateGacsEndPoint = gacsStoreInfo.PrivateGACSEndpoint,
-                    userSid = currentProvider.GetUserInfo(false)?.UserSID ?? string.Empty,
+                    userSid = provider.GetUserInfo(false)?.UserSID ?? string.Empty,
                     serviceRecordId = gacsStoreInfo.serviceRecordId
                 };
 
@@ -358,6 +353,7 @@ namespace AccountConfig.GACS
                     gacsClientHandleString,
                     gacsStoreInfo,
                     userInfo,
+                    provider,
                     completionEvent);
 
                 // Only the stable channel is ever requested.
@@ -372,7 +368,7 @@ namespace AccountConfig.GACS
 
 
                 gacsClientService.AsyncFetchPublicDocument(
-                    currentProvider.GacsClientHandle,
+                    provider.GacsClientHandle,
                     store,
                     channel,
                     additionalParameters,
@@ -422,6 +418,7 @@ namespace AccountConfig.GACS
             string gacsClientHandleString,
             StoreInfo? gacsStoreInfo,
             Shared.LoginInfo? userInfo,
+            Dazzle.Model.IProvider provider,
             ManualResetEventSlim? completionEvent = null)
         {
             return new GacsFetchPublicDocumentCallbackCLI((GacsFetchPublicDocumentResultCLI result) =>
@@ -451,7 +448,7 @@ namespace AccountConfig.GACS
 
                         // Finalize runs only after a successful fetch with a document; failures
                         // stop the chain here.
-                        TryFinalizeConfigurationWithGacsClient(serviceRecordId, gacsStoreInfo, userInfo);
+                        TryFinalizeConfigurationWithGacsClient(serviceRecordId, gacsStoreInfo, userInfo, provider);
                     }
                     else if (result.Error != null)
                     {
@@ -483,16 +480,14 @@ namespace AccountConfig.GACS
         }
 
         /// <summary>
-        /// Finalizes using the current provider's handle and replaces that handle on success. Every
+        /// Finalizes using the provider's handle and replaces that handle on success. Every
         /// failure, null input included, is only logged.
         /// </summary>
-        public static void TryFinalizeConfigurationWithGacsClient(string serviceRecordId, StoreInfo storeInfo, Shared.LoginInfo userInfo)
+        public static void TryFinalizeConfigurationWithGacsClient(string serviceRecordId, StoreInfo storeInfo, Shared.LoginInfo userInfo, Dazzle.Model.IProvider provider)
         {
             try
             {
-                // Reads the shared provider, which may belong to a later request than the one
-                // whose fetch triggered this call.
-                var originalHandle = currentProvider?.GacsClientHandle;
+                var originalHandle = provider?.GacsClientHandle;
 
                 if (originalHandle == null)
                 {
@@ -508,7 +503,7 @@ namespace AccountConfig.GACS
                     return;
                 }
 
-                var store = CreateGacsStore(storeInfo);
+                var store = CreateGacsStore(storeInfo, provider);
 
                 if (store == null)
                 {
@@ -551,7 +546,7 @@ namespace AccountConfig.GACS
                     return;
                 }
 
-                var callback = CreateFinalizeConfigurationCallback(serviceRecordId);
+                var callback = CreateFinalizeConfigurationCallback(serviceRecordId, provider);
 
                 gacsClientService.AsyncFinalizeConfigurationAndGetHandle(
                     originalHandle,
@@ -570,10 +565,10 @@ namespace AccountConfig.GACS
         }
 
         /// <summary>
-        /// On success, registers the new handle and makes it the current provider's handle, so
-        /// later lookups by handle string return it.
+        /// On success, registers the new handle and makes it the provider's handle, so later
+        /// lookups by handle string return it.
         /// </summary>
-        private static GacsConfigurationCallbackCLI CreateFinalizeConfigurationCallback(string serviceRecordId)
+        private static GacsConfigurationCallbackCLI CreateFinalizeConfigurationCallback(string serviceRecordId, Dazzle.Model.IProvider provider)
         {
             return new GacsConfigurationCallbackCLI((GacsGetHandleResultCLI result) =>
             {
@@ -589,9 +584,7 @@ namespace AccountConfig.GACS
                     if (result.IsSuccess && result.Handle != null)
                     {
                         GacsHandleStringToGacsHandleObjDict[result.Handle.HandleString] = result.Handle;
-                        // Throws, and is logged by the catch below, when no provider has been set
-                        // yet.
-                        currentProvider.GacsClientHandle = result.Handle;
+                        provider.GacsClientHandle = result.Handle;
 
                         Dazzle.Log.LogInfoWithAOT(Tracer.GACS, Dazzle.Config.SupportabilityGACS,
                             $"GACS AsyncFinalizeConfigurationAndGetHandle success - ServiceRecord: {serviceRecordId}, " +
@@ -623,9 +616,9 @@ namespace AccountConfig.GACS
 
         /// <summary>
         /// Returns null when storeInfo or its configUrl is null or when creation throws. The store
-        /// type is chosen from the current provider, not from storeInfo.
+        /// type is chosen from the provider, not from storeInfo.
         /// </summary>
-        private static IGacsStoreCLI? CreateGacsStore(StoreInfo? storeInfo)
+        private static IGacsStoreCLI? CreateGacsStore(StoreInfo? storeInfo, Dazzle.Model.IProvider provider)
         {
             IGacsStoreCLI? store = null;
             if (storeInfo != null && storeInfo.configUrl != null)
@@ -638,18 +631,18 @@ namespace AccountConfig.GACS
                     CtxNetworking.CLI.UrlComponentsCLI? gatewayUrl = null;
 
                     // Determine store type and set appropriate gateway URL if needed
-                    if (AuthHelper.IsOnPremStore(currentProvider))
+                    if (AuthHelper.IsOnPremStore(provider))
                     {
                         gacsStoreType = GacsStoreTypeCLI.GacsStoreTypeGateway;
                         // For on-premises stores the gateway URL comes from the provider's config
                         // URL; a blank result leaves the gateway null.
-                        string gw = GacsHandler.GetGatewayUrl(currentProvider.ConfigURL);
+                        string gw = GacsHandler.GetGatewayUrl(provider.ConfigURL);
                         if (!string.IsNullOrWhiteSpace(gw))
                         {
                             gatewayUrl = new CtxNetworking.CLI.UrlComponentsCLI(gw);
                         }
                     }
-                    else if (currentProvider is Dazzle.DeliveryServicesClient.CustomPortalProvider)
+                    else if (provider is Dazzle.DeliveryServicesClient.CustomPortalProvider)
                     {
                         gacsStoreType = GacsStoreTypeCLI.GacsStoreTypeCloudCustomPortal;
                     }
@@ -695,24 +688,23 @@ namespace AccountConfig.GACS
         #endregion
 
         /// <summary>
-        /// Sets the shared current provider as a side effect, and returns an empty string, never
-        /// null, when no handle is found.
+        /// Fills the provider's handle when unset, and returns an empty string, never null, when no
+        /// handle is found.
         /// </summary>
         public static string GetGacsHandleString(Dazzle.Model.IProvider provider)
         {
-            currentProvider = provider;
-            currentProvider.GacsClientHandle ??= GetGacsHandle(currentProvider);
+            provider.GacsClientHandle ??= GetGacsHandle(provider);
 
-            string handle = currentProvider.GacsClientHandle?.HandleString ?? string.Empty;
+            string handle = provider.GacsClientHandle?.HandleString ?? string.Empty;
             if (string.IsNullOrWhiteSpace(handle))
             {
                 Dazzle.Log.LogErrorWithAOT(Tracer.GACS, Dazzle.Config.SupportabilityGACS,
-                    $"No GACS handle string found for ServiceRecordId {currentProvider.ServiceRecordId}.");
+                    $"No GACS handle string found for ServiceRecordId {provider.ServiceRecordId}.");
             }
             else
             {
                 Dazzle.Log.LogInfoWithAOT(Tracer.GACS, Dazzle.Config.SupportabilityGACS,
-                    $"Retrieved GACS handle string for ServiceRecordId ({currentProvider.ServiceRecordId}): {handle}.");
+                    $"Retrieved GACS handle string for ServiceRecordId ({provider.ServiceRecordId}): {handle}.");
             }
             return handle;
         }

@@ -35,8 +35,12 @@ namespace AccountConfig.SessionRecording
             return link;
         }
 
+        /// <summary>
+        /// Final: host events no longer reach SRA, which would otherwise connect the client again.
+        /// </summary>
         public void Stop()
         {
+            connectTask = Task.FromResult(false);
             pipeClient.Stop();
         }
 

@@ -16,7 +16,7 @@ namespace AccountConfig.SessionRecording
     // ACC posts and processes messages in SraToCwaMsg and CwaToSraMsg pipe message format.
     internal class SessionRecordingPipeClient
     {
-        private readonly NamedPipeClientStream pipeClient;
+        private NamedPipeClientStream pipeClient;
         private const int ConnectionTimeout = 5 * 1000; // In milliseconds
         
         // Below constant should be in sync with SRA
@@ -41,6 +41,13 @@ namespace AccountConfig.SessionRecording
                 // second reader loop.
                 if (!pipeClient.IsConnected)
                 {
+                    // A client closed by Stop cannot connect again, so a new one takes its place.
+                    if (!isConnectionAlive)
+                    {
+                        pipeClient = new NamedPipeClientStream(".", SessionRecordingPipeName, PipeDirection.InOut,
+                                                            PipeOptions.Asynchronous);
+                        isConnectionAlive = true;
+                    }
                     pipeClient.Connect(ConnectionTimeout);
 
                     if (pipeClient.IsConnected)
@@ -76,9 +83,6 @@ namespace AccountConfig.SessionRecording
                 // Blocks until the server has read everything written, so pending messages are not
                 // lost when the pipe closes.
                 pipeClient.WaitForPipeDrain();
-                // Only reached if the drain succeeds; the reader loop checks this flag before each
-                // message.
-                isConnectionAlive = false;
             }
             catch (Exception ex)
             {
@@ -86,6 +90,9 @@ namespace AccountConfig.SessionRecording
             }
             finally
             {
+                // The reader loop checks this flag before each message, and the next connect
+                // replaces the closed client.
+                isConnectionAlive = false;
                 pipeClient.Close();
                 pipeClient.Dispose();
                 Tracer.SessionRecording.Trace("CWA disconnected from SRA over named pipe successfully.");
@@ -160,7 +167,7 @@ namespace AccountConfig.SessionRecording
                     var messagePrefixLengthInBytes = new byte[messageLengthPrefixSize];
 
                     // Only if we are able to read length of msg, proceed further
-                    if (await pipeClient.ReadAsync(messagePrefixLengthInBytes, CancellationToken.None) > 0)
+                    if (await pipeClient.ReadAtLeastAsync(messagePrefixLengthInBytes, messageLengthPrefixSize, false, CancellationToken.None) == messageLengthPrefixSize)
                     {
                         // Read the actual message with length obtained above
                         var messageLength = BitConverter.ToInt32(messagePrefixLengthInBytes, 0);
