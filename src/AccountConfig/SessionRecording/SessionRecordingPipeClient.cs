@@ -30,9 +30,15 @@ namespace AccountConfig.SessionRecording
 
         internal SessionRecordingPipeClient()
         {
-            pipeClient = new NamedPipeClientStream(".", SessionRecordingPipeName, PipeDirection.InOut,
+            pipeClient = NewPipeClient();
+        }
+
+        private static NamedPipeClientStream NewPipeClient()
+        {
+            return new NamedPipeClientStream(".", SessionRecordingPipeName, PipeDirection.InOut,
                                                             PipeOptions.Asynchronous);
         }
+
         internal bool ConnectToPipe()
         {
             try
@@ -44,8 +50,7 @@ namespace AccountConfig.SessionRecording
                     // A client closed by Stop cannot connect again, so a new one takes its place.
                     if (!isConnectionAlive)
                     {
-                        pipeClient = new NamedPipeClientStream(".", SessionRecordingPipeName, PipeDirection.InOut,
-                                                            PipeOptions.Asynchronous);
+                        pipeClient = NewPipeClient();
                         isConnectionAlive = true;
                     }
                     pipeClient.Connect(ConnectionTimeout);
