@@ -21,7 +21,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Interop;
-using IntPtr = System.IntPtr;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
@@ -484,7 +483,7 @@ namespace AccountConfig
                 catch (Exception e)
                 {
                     Tracer.AccountConfig.Error("Exception occured in StartCloudStoreFlow: " + e.ToString() + " ");
-                    SentryCrashReporting.AddBreadCrumb("Exception occured in StartCloudStoreFlow " + e.Message.ToString(), "SelfService");
+                    SentryCrashReporting.AddBreadCrumb("Exception occured in StartCloudStoreFlow " + e.Message, "SelfService");
                     if (taskCompletionSources != null)
                     {
                         taskCompletionSources[TaskCompletionSourceKeys.CLOUDFLOW]?.TrySetException(e);
@@ -701,7 +700,7 @@ namespace AccountConfig
                 catch (Exception e)
                 {
                     Tracer.AccountConfig.Error("Exception occurred in StartLegacyStoreFlow: " + e.ToString() + " ");
-                    SentryCrashReporting.AddBreadCrumb("Exception occurred in StartLegacyStoreFlow " + e.Message.ToString(), "SelfService");
+                    SentryCrashReporting.AddBreadCrumb("Exception occurred in StartLegacyStoreFlow " + e.Message, "SelfService");
                     taskCompletionSources?[TaskCompletionSourceKeys.LEGACYFLOW]?.TrySetException(e);
                 }
             });
@@ -726,9 +725,9 @@ namespace AccountConfig
             if (handleToken != null && handleToken.HasValues)
             {
                 // If the handle object has no "id" field the stored value is null.
-                var handelToken = handleToken["id"]?.ToString();
-                Tracer.AccountConfig.Trace($"Extracted GACS client handle string: {handelToken} for: {key}");
-                GacsApiManager.SetGacsHandle(key, handelToken);
+                var handleId = handleToken["id"]?.ToString();
+                Tracer.AccountConfig.Trace($"Extracted GACS client handle string: {handleId} for: {key}");
+                GacsApiManager.SetGacsHandle(key, handleId);
             }
             else
             {
@@ -776,7 +775,7 @@ namespace AccountConfig
                 catch (Exception e)
                 {
                     Tracer.AccountConfig.Error("Exception occured in StartCustomPortalFlow: " + e.ToString() + " ");
-                    SentryCrashReporting.AddBreadCrumb("Exception occured in StartCustomPortalFlow " + e.Message.ToString(), "SelfService");
+                    SentryCrashReporting.AddBreadCrumb("Exception occured in StartCustomPortalFlow " + e.Message, "SelfService");
                     if (taskCompletionSources != null)
                     {
                         taskCompletionSources[TaskCompletionSourceKeys.CUSTOMPORTAL]?.TrySetException(e);
@@ -797,13 +796,12 @@ namespace AccountConfig
                     AccountConfigCallbackResponse resObj = null;
                     // An empty request id is logged and ends the flow without calling back into
                     // the web view.
-                    string reqID = requestID;
-                    if (!String.IsNullOrWhiteSpace(reqID))
+                    if (!String.IsNullOrWhiteSpace(requestID))
                     {
-                        PreservedRequestId.Remove(reqID);
+                        PreservedRequestId.Remove(requestID);
                     }
 
-                    if (String.IsNullOrWhiteSpace(reqID))
+                    if (String.IsNullOrWhiteSpace(requestID))
                     {
                         Tracer.AccountConfig.Error("No preserved requestID found for status from Receiver : " + errorStatus.ToString());
                         Tracer.AccountConfig.AOLogUserActivityError(Config.SupportabilityPrefix + Config.SupportabilityAddAccount + " Request flow  failed due No preserved requestID found for status from Receiver: " + ((ErrorStatus)errorStatus).ToUserString());
@@ -844,8 +842,8 @@ namespace AccountConfig
                     }
                     
                     string resString = JsonConvert.SerializeObject(resObj);
-                    Tracer.AccountConfig.Trace("onLegacyStoreComplete being invoked for id " + reqID + ", response " + resString);
-                    accConfigBridge.onLegacyStoreComplete(reqID, resString);
+                    Tracer.AccountConfig.Trace("onLegacyStoreComplete being invoked for id " + requestID + ", response " + resString);
+                    accConfigBridge.onLegacyStoreComplete(requestID, resString);
                     if (taskCompletionSources != null)
                     {
                         taskCompletionSources[TaskCompletionSourceKeys.LEGACYFLOW]?.TrySetResult("LegacyFlowComplete");
@@ -855,7 +853,7 @@ namespace AccountConfig
                 {
                     Tracer.AccountConfig.Error("Exception occured in HandleConfigCRResponse: " + e.ToString() + " ");
                     Tracer.AccountConfig.AOLogUserActivityError(Config.SupportabilityPrefix + Config.SupportabilityAddAccount + " Request failed due to an error: " + e.Message);
-                    SentryCrashReporting.AddBreadCrumb("Exception occured in HandleConfigCRResponse " + e.Message.ToString(), "SelfService");
+                    SentryCrashReporting.AddBreadCrumb("Exception occured in HandleConfigCRResponse " + e.Message, "SelfService");
                     if (taskCompletionSources != null)
                     {
                         taskCompletionSources[TaskCompletionSourceKeys.LEGACYFLOW]?.TrySetException(e);
@@ -955,7 +953,7 @@ namespace AccountConfig
                 catch (Exception e)
                 {
                     Tracer.AccountConfig.Error("Exception occured in AddSelectedAccount: " + e.ToString() + " ");
-                    SentryCrashReporting.AddBreadCrumb("Exception occured in AddSelectedAccount " + e.Message.ToString(), "SelfService");
+                    SentryCrashReporting.AddBreadCrumb("Exception occured in AddSelectedAccount " + e.Message, "SelfService");
                     if (taskCompletionSources != null)
                     {
                         taskCompletionSources[TaskCompletionSourceKeys.LEGACYFLOW]?.TrySetException(e);
@@ -1045,12 +1043,11 @@ namespace AccountConfig
                     { "errorCode", ErrorStatus.AccountConfigShutdown},
                     { "errorDescription", ACCOUNTCONFIG_REQUEST_ABORTED},
                 };
-                var jsonString = JsonConvert.SerializeObject(new Dictionary<string, object>
+                return JsonConvert.SerializeObject(new Dictionary<string, object>
                 {
                     { "status", ResponseStatusEnum.Failure },
                     { "payload", JsonConvert.SerializeObject(payLoadJson) }
                 });
-                return jsonString;
             }
 
             IAccountConfigRequestContext context = ((GetRefreshDiscoveryDocEventArgs)e).ReqContext;
@@ -1465,8 +1462,8 @@ namespace AccountConfig
             {
                 try
                 {         
-                    var GetEmailDiscoveredUrlUsingDNSandDHCPReqObj = JsonConvert.DeserializeObject<GetEmailDiscoveredUrlUsingDNSandDHCPReqObj>(jsonParams);
-                    (bool success, string discoveredUrl) = GetEmailDiscoveredUrlUsingDNSandDHCP(GetEmailDiscoveredUrlUsingDNSandDHCPReqObj.address);
+                    var getEmailDiscoveredUrlUsingDNSandDHCPReqObj = JsonConvert.DeserializeObject<GetEmailDiscoveredUrlUsingDNSandDHCPReqObj>(jsonParams);
+                    (bool success, string discoveredUrl) = GetEmailDiscoveredUrlUsingDNSandDHCP(getEmailDiscoveredUrlUsingDNSandDHCPReqObj.address);
 
                     AccountConfigCallbackResponse response;
                     if (success)
@@ -1663,7 +1660,7 @@ namespace AccountConfig
                         // A second store of type single is rejected unless it is a hybrid store.
                         if (!GacsHandler.IsSingleStoreTypeStoreAdditionAllowed(gacsStoreAllowType, account.storeURL) && !GACSHybridUtility.IsHybridGACSStore(account.storeURL))
                         {
-                            return resObj = AccountConfigCallbackResponse.GenerateFailureCallbackPayload((int)ErrorStatus.SingleGACSAccountExists, "secondary store with store type single is not allowed as an account already exists","");
+                            return AccountConfigCallbackResponse.GenerateFailureCallbackPayload((int)ErrorStatus.SingleGACSAccountExists, "secondary store with store type single is not allowed as an account already exists","");
                         }
                         
                         if (String.Equals(storeAdditionAllowStoreType, "settingsAvailable", StringComparison.OrdinalIgnoreCase))
