@@ -55,14 +55,14 @@ namespace AccountConfig
                 {
                     // Each key is parsed and compared on its own, so one malformed URL in the file
                     // is logged and skipped rather than ending the search.
-                    foreach (var configURL in gacsMetaDictionary.Keys.ToList())
+                    foreach (var storedConfigUrl in gacsMetaDictionary.Keys.ToList())
                     {
                         try
                         {
                             // Both sides go through Uri so that scheme and host case are
                             // normalized the same way before comparing. A configUrl that cannot be
                             // parsed fails every iteration, and the result is false.
-                            string GACSconfigURL = new Uri(configURL).ToString();
+                            string GACSconfigURL = new Uri(storedConfigUrl).ToString();
                             string userprovidedurl = new Uri(configUrl).ToString();
 
                             if (string.Equals(GACSconfigURL.TrimEnd('/'), userprovidedurl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
@@ -92,16 +92,16 @@ namespace AccountConfig
         {
             try
             {
-                string fileName = GetGACSHybridStoresFilePath();
+                string filePath = GetGACSHybridStoresFilePath();
                 // A missing file is the normal state when nothing is configured, so it is only
                 // traced and returns null, not logged as an error.
-                if (!File.Exists(fileName))
+                if (!File.Exists(filePath))
                 {
-                    Tracer.GACS.Trace($"File not found at path: {fileName}.");
+                    Tracer.GACS.Trace($"File not found at path: {filePath}.");
                     return null;
                 }
 
-                string json = File.ReadAllText(fileName);
+                string json = File.ReadAllText(filePath);
 
                 // This can return null for a file whose content is empty or only "null". Callers
                 // have to check for null either way.
@@ -121,23 +121,23 @@ namespace AccountConfig
         /// Gets config URL to be used using the values : workspaceURL, storeFrontURL
         /// Prioritizes workspace URL, if empty then storeFront URL
         /// </summary>
-        public static string GetConfigURLFromGACSMetaData(GACSMeta gacsMedata)
+        public static string GetConfigURLFromGACSMetaData(GACSMeta gacsMetaData)
         {
             // A null input gives an empty string rather than null, so the writer treats it as "no
             // URL" and skips the write.
-            if (gacsMedata is null)
+            if (gacsMetaData is null)
             {
                 return string.Empty;
             }
 
             // The workspace URL wins. The storefront URL is used only when the workspace URL is
             // null or empty, and the result can still be null if both are missing.
-            if (string.IsNullOrEmpty(gacsMedata?.WorkspaceURL))
+            if (string.IsNullOrEmpty(gacsMetaData?.WorkspaceURL))
             {
-                return gacsMedata?.StoreFrontURL;
+                return gacsMetaData?.StoreFrontURL;
             }
 
-            return gacsMedata?.WorkspaceURL;
+            return gacsMetaData?.WorkspaceURL;
         }
 
         /// <summary>

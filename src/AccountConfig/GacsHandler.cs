@@ -190,9 +190,8 @@ namespace AccountConfig
             }
 
             var id = Guid.NewGuid().ToString();
-            var transactionId = id;
 
-            var discoveryResult = PerformGacsDiscoveryForProvider(provider, id, transactionId);
+            var discoveryResult = PerformGacsDiscoveryForProvider(provider, id, id);
             // `*Endpoints` will be null/empty if the discovery call fails
             // New values are set regardless to clear stale endpoints from previous discovery calls.
             Log.LogInfoWithAOT(Tracer.GACS, Config.SupportabilityGACS, 
@@ -444,13 +443,13 @@ namespace AccountConfig
                 if (e is AddAccountFlowFinishedEventArgs addAccountEvent)
                 {
                     var gacsConfiguredSRID = GacsRegistryUtility.GetGACSConfiguredStoreSRID();
-                    var isGACSConfiguredSRIDPresent = providers?.FirstOrDefault(provider => provider.ServiceRecordId == gacsConfiguredSRID);
+                    var gacsConfiguredProvider = providers?.FirstOrDefault(provider => provider.ServiceRecordId == gacsConfiguredSRID);
 
-                    Tracer.GACS.Trace($"Value of gacsConfiguredSRID: {gacsConfiguredSRID} and isGACSConfiguredSRIDPresent: {isGACSConfiguredSRIDPresent}");
+                    Tracer.GACS.Trace($"Value of gacsConfiguredSRID: {gacsConfiguredSRID} and gacsConfiguredProvider: {gacsConfiguredProvider}");
                     // This runs when no store is configured yet or the configured one is no longer
                     // in the list. The added store then becomes the configured store only when it
                     // has an endpoint or a client handle.
-                    if (gacsConfiguredSRID == null || isGACSConfiguredSRIDPresent == null)
+                    if (gacsConfiguredSRID == null || gacsConfiguredProvider == null)
                     {
                         var storeProvider = providers?.FirstOrDefault(p => p.ServiceRecordId == addAccountEvent.serviceRecordId);
                         if (storeProvider != null)
@@ -675,8 +674,8 @@ namespace AccountConfig
                     return false;
                 }
 
-                var gacsSettingsEndpoint = JsonConvert.DeserializeObject<DiscoveryResponseModel>(gacsDiscoveryModel.RawDiscoveryResponse);
-                if (gacsSettingsEndpoint == null)
+                var discoveryResponse = JsonConvert.DeserializeObject<DiscoveryResponseModel>(gacsDiscoveryModel.RawDiscoveryResponse);
+                if (discoveryResponse == null)
                 {
                     Tracer.GACS.Error($"Gacs setting endpoints content is not a valid json: {discoveryJsonContents}.");
                     return false;
@@ -684,8 +683,8 @@ namespace AccountConfig
 
                 // Endpoint entries are matched by name, ignoring case. Only the first entry named
                 // "public" and the first named "private" are used.
-                var gacsStorePublicEndpoint = gacsSettingsEndpoint.Workspace?.GacsSettingsEndpointsList?.FirstOrDefault(gsel=> "public".Equals(gsel?.Name, StringComparison.OrdinalIgnoreCase))?.Url;
-                var gacsStorePrivateEndpoint = gacsSettingsEndpoint.Workspace?.GacsSettingsEndpointsList?.FirstOrDefault(gsel=> "private".Equals(gsel?.Name, StringComparison.OrdinalIgnoreCase))?.Url;
+                var gacsStorePublicEndpoint = discoveryResponse.Workspace?.GacsSettingsEndpointsList?.FirstOrDefault(gsel=> "public".Equals(gsel?.Name, StringComparison.OrdinalIgnoreCase))?.Url;
+                var gacsStorePrivateEndpoint = discoveryResponse.Workspace?.GacsSettingsEndpointsList?.FirstOrDefault(gsel=> "private".Equals(gsel?.Name, StringComparison.OrdinalIgnoreCase))?.Url;
 
                 bool hasValidEndpoints = false;
 
@@ -722,7 +721,6 @@ namespace AccountConfig
             try
             {
                 Tracer.GACS.Trace("Login is successful, fetch gacs settings now.");
-                var id = Guid.NewGuid().ToString();
 
                 if (e is LoginFinishedEventArgs loginEvent)
                 {
@@ -951,24 +949,24 @@ namespace AccountConfig
                 return;
             }
 
-            ClientUrl urls;
+            ClientUrl clientUrl;
             if (!isStoreFront)
             {
-                urls = new ClientUrl()
+                clientUrl = new ClientUrl()
                 {
                     gatewayURL = AuthHelper.GetConfigUrl(address, true)
                 };
             }
             else
             {
-                urls = new ClientUrl()
+                clientUrl = new ClientUrl()
                 {
                     storefrontURL = address
                 };
             }
 
             JsonSerializerSettings settings = new JsonSerializerSettings { DefaultValueHandling = DefaultValueHandling.Ignore };
-            if (urls == null)
+            if (clientUrl == null)
             {
                 SentryCrashReportingHelper.SentryCrashReporting.AddBreadCrumb("Error occurred while fetching pre auth GACS settings: ObrotroClientUrl is null", "SelfService", SentryCrashReportingHelper.SentryCrashReporting.BreadcrumbLevel.Info);
                 Log.LogInfoWithAOT(Tracer.GACS, Config.SupportabilityGACS, $"Error occurred while fetching pre auth GACS settings: ObrotroClientUrl is null.");
@@ -976,7 +974,7 @@ namespace AccountConfig
             }
             // The client URL header is the Base64 of the UTF-8 JSON. Default-valued members are
             // left out, so only the URL that was set appears in it.
-            var encodedClientUrlString = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(urls, settings)));
+            var encodedClientUrlString = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(clientUrl, settings)));
             var storeInfoJson = JsonConvert.SerializeObject(new StoreInformation
             {
                 PublicGACSEndpoint = publicGACSEndpoint,
@@ -1156,8 +1154,7 @@ namespace AccountConfig
             {
                 if (gacsDiscoveryModel == null)
                 {
-                    var errorMessage = "GACS discovery response is null or empty";
-                    Log.LogErrorWithAOT(Tracer.GACS, Config.SupportabilityGACS, errorMessage);
+                    Log.LogErrorWithAOT(Tracer.GACS, Config.SupportabilityGACS, "GACS discovery response is null or empty");
                     return;
                 }
 
@@ -1202,10 +1199,10 @@ namespace AccountConfig
                 // write simply recreates it.
                 DeleteDiscoveryFileNamedWithFqdn(url);
 
-                var discoveryJsonFilepath = Path.GetDirectoryName(gacsDiscoveryJsonFilepath);
-                if (!Directory.Exists(discoveryJsonFilepath))
+                var discoveryJsonDirectory = Path.GetDirectoryName(gacsDiscoveryJsonFilepath);
+                if (!Directory.Exists(discoveryJsonDirectory))
                 {
-                    Directory.CreateDirectory(discoveryJsonFilepath);
+                    Directory.CreateDirectory(discoveryJsonDirectory);
                 }
 
                 // The model is saved as a whole, signature and raw response included, so readers
@@ -1375,10 +1372,10 @@ namespace AccountConfig
                     return GacsDiscoveryStatus.InvalidSignature;
                 }
 
-                var publicEndpoint = JsonConvert.DeserializeObject<DiscoveryResponseModel>(gacsDiscoveryModel.RawDiscoveryResponse)?.Workspace?.GacsSettingsEndpointsList;
+                var settingsEndpoints = JsonConvert.DeserializeObject<DiscoveryResponseModel>(gacsDiscoveryModel.RawDiscoveryResponse)?.Workspace?.GacsSettingsEndpointsList;
                 // Success requires a "public" entry with a non-blank URL. A private endpoint on
                 // its own makes the status InvalidPublicEndpoint.
-                if (!(publicEndpoint?.Any(gse => "public".Equals(gse.Name, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(gse.Url)) ?? false))
+                if (!(settingsEndpoints?.Any(gse => "public".Equals(gse.Name, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(gse.Url)) ?? false))
                 {
                     Tracer.GACS.Trace($"GACS public endpoint not present in discovery json: {discoveryContent}.");
                     return GacsDiscoveryStatus.InvalidPublicEndpoint;
@@ -1421,7 +1418,7 @@ namespace AccountConfig
                 // ".json" is added. For example "host/store/" gives "host-store-", then
                 // "host-store.json". Every discovery file lives in the same Storage folder, so two
                 // URLs that map to the same name share one file.
-                var discoveryFileName = Regex.Replace(fileName, "/\\?|/", '-'.ToString()).TrimEnd('-') + ".json";
+                var discoveryFileName = Regex.Replace(fileName, "/\\?|/", "-").TrimEnd('-') + ".json";
                 gacsDiscoveryJsonFilepath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Obrotro\Receiver\Storage", discoveryFileName);
             }
             catch (Exception e)

@@ -435,8 +435,7 @@ namespace AccountConfig.GACS
                     if (result.IsSuccess && result.Document != null)
                     {
                         var document = result.Document;
-                        string? settingsPayload = document.SettingsPayloadString;
-                        var settingsPayloadString = settingsPayload ?? "null";
+                        var settingsPayloadString = document.SettingsPayloadString ?? "null";
                         string settingType = document.SettingType ?? "unknown";
                         bool requiresAuth = document.RequiresClientAuthentication;
                         string customerId = document.ObrotroCloudCustomerId ?? "null";
@@ -717,10 +716,10 @@ namespace AccountConfig.GACS
         {
             Tracer.GACS.AOLogCriticalInfo($"GetGacsHandle called for ServiceRecordId: {provider.ServiceRecordId}, configUrl: {provider.ConfigURL}.");
 
-            string providerGacsHandle = !string.IsNullOrWhiteSpace(provider.ServiceRecordId) && GacsHandlesDict.TryGetValue(provider.ServiceRecordId, out string? pSR) ? pSR : string.Empty;
+            string providerGacsHandle = !string.IsNullOrWhiteSpace(provider.ServiceRecordId) && GacsHandlesDict.TryGetValue(provider.ServiceRecordId, out string? handleForServiceRecord) ? handleForServiceRecord : string.Empty;
             if (string.IsNullOrWhiteSpace(providerGacsHandle))
             {
-                providerGacsHandle = !string.IsNullOrWhiteSpace(provider.ConfigURL) && GacsHandlesDict.TryGetValue(provider.ConfigURL, out string? pC) ? pC : string.Empty;
+                providerGacsHandle = !string.IsNullOrWhiteSpace(provider.ConfigURL) && GacsHandlesDict.TryGetValue(provider.ConfigURL, out string? handleForConfigUrl) ? handleForConfigUrl : string.Empty;
             }
 
             if (string.IsNullOrWhiteSpace(providerGacsHandle))
@@ -734,7 +733,7 @@ namespace AccountConfig.GACS
                     $"Retrieved GACS handle string: {providerGacsHandle}.");
             }
 
-            IGacsClientHandleCLI? providerGacsHandleObj = !string.IsNullOrWhiteSpace(providerGacsHandle) && GacsHandleStringToGacsHandleObjDict.TryGetValue(providerGacsHandle, out IGacsClientHandleCLI? hObj) ? hObj : null;
+            IGacsClientHandleCLI? providerGacsHandleObj = !string.IsNullOrWhiteSpace(providerGacsHandle) && GacsHandleStringToGacsHandleObjDict.TryGetValue(providerGacsHandle, out IGacsClientHandleCLI? handleObj) ? handleObj : null;
             if (providerGacsHandleObj == null)
             {
                 Dazzle.Log.LogErrorWithAOT(Tracer.GACS, Dazzle.Config.SupportabilityGACS,
@@ -755,21 +754,21 @@ namespace AccountConfig.GACS
         {
             Tracer.GACS.AOLogCriticalInfo($"GetGacsHandle called for ServiceRecordId: {serviceRecordId}.");
 
-            string providerGacsHandle = !string.IsNullOrWhiteSpace(serviceRecordId) && GacsHandlesDict.TryGetValue(serviceRecordId, out string? pSR) ? pSR : string.Empty;
+            string gacsHandle = !string.IsNullOrWhiteSpace(serviceRecordId) && GacsHandlesDict.TryGetValue(serviceRecordId, out string? handleForServiceRecord) ? handleForServiceRecord : string.Empty;
 
-            IGacsClientHandleCLI? providerGacsHandleObj = !string.IsNullOrWhiteSpace(providerGacsHandle) && GacsHandleStringToGacsHandleObjDict.TryGetValue(providerGacsHandle, out IGacsClientHandleCLI? hObj) ? hObj : null;
-            if (providerGacsHandleObj == null)
+            IGacsClientHandleCLI? gacsHandleObj = !string.IsNullOrWhiteSpace(gacsHandle) && GacsHandleStringToGacsHandleObjDict.TryGetValue(gacsHandle, out IGacsClientHandleCLI? handleObj) ? handleObj : null;
+            if (gacsHandleObj == null)
             {
                 Dazzle.Log.LogErrorWithAOT(Tracer.GACS, Dazzle.Config.SupportabilityGACS,
-                    $"No GACS handle object found for srID ({serviceRecordId}) with handle string: {providerGacsHandle}.");
+                    $"No GACS handle object found for srID ({serviceRecordId}) with handle string: {gacsHandle}.");
             }
             else
             {
                 Dazzle.Log.LogInfoWithAOT(Tracer.GACS, Dazzle.Config.SupportabilityGACS,
-                    $"Retrieved GACS handle object for srID ({serviceRecordId}) with handle string: {providerGacsHandle}.");
-                Tracer.GACS.AOLogCriticalInfo($"Gacs handle object for srID ({serviceRecordId}) is {providerGacsHandleObj}.");
+                    $"Retrieved GACS handle object for srID ({serviceRecordId}) with handle string: {gacsHandle}.");
+                Tracer.GACS.AOLogCriticalInfo($"Gacs handle object for srID ({serviceRecordId}) is {gacsHandleObj}.");
             }
-            return providerGacsHandleObj;
+            return gacsHandleObj;
         }
     }
 }
