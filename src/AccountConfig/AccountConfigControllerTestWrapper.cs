@@ -581,7 +581,7 @@ namespace AccountConfig
             {
                 // Records whether the controller's static certCommonName is empty. This happens
                 // only when the legacy flow completed normally.
-                isEmptyCertificateCommonName = (AccountConfigController.certCommonName == string.Empty) ? true : false;
+                isEmptyCertificateCommonName = AccountConfigController.certCommonName == string.Empty;
             }
             else if (!taskExecutedSucessfully || (taskCompletionSources[AccountConfigController.TaskCompletionSourceKeys.LEGACYFLOW].Task.Result != "requestIdMissing"))
                 throw new Exception("HandleConfigCRResponse took too much time, hence aborted");

@@ -115,7 +115,7 @@ namespace AccountConfig
                 if (sessionRecordingPolicyUri == null)
                 {
                     return result;
-                };
+                }
 
                 IProvider storeProvider = GetSecondaryTokenForOnPrem(providers, loginInfo, transactionId, ref secondaryToken, sessionRecordingPolicyUri, "cginfra", true);
 
@@ -233,17 +233,17 @@ namespace AccountConfig
                         callhomeResponse = deliveryServicesSet.SendReceiveWithToken(callhomeRequest, false, out secondaryToken);
                         if (callhomeResponse.Status == HttpStatusCode.OK && callhomeResponse.Content != null)
                         {
-                            var json1 = JsonConvert.DeserializeObject<SrCloudCallHomeResponse>(System.Text.Encoding.UTF8.GetString(callhomeResponse.Content));
-                            result.ServiceEnabled = json1?.Properties?.EndpointRecordingEnabled ?? false;
+                            var callHomeInfo = JsonConvert.DeserializeObject<SrCloudCallHomeResponse>(System.Text.Encoding.UTF8.GetString(callhomeResponse.Content));
+                            result.ServiceEnabled = callHomeInfo?.Properties?.EndpointRecordingEnabled ?? false;
                         }
                         else
                         {
                             Tracer.SessionRecording.Trace($"CallHome request failed. Status: {callhomeResponse.Status}");
                         }
                     }
-                    catch (System.Exception ex1)
+                    catch (System.Exception ex)
                     {
-                        Tracer.SessionRecording.Error("Failed to fetch or parse CallHome info.", ex1);
+                        Tracer.SessionRecording.Error("Failed to fetch or parse CallHome info.", ex);
                     }
                 }
 
@@ -328,8 +328,8 @@ namespace AccountConfig
                 {
                     Tracer.Misc.Trace("Fetching secondary token for on-prem store using legacy auth.");
                     var authConnection = AuthManager.CreateConnection();
-                    IAuthenticatingDeliveryWebService deliveryServicesSet = new AuthenticatingAuthManDeliveryWebService(authConnection, new BasicAuthManDeliveryWebService());
-                    dsWebResponse = deliveryServicesSet.SendAndReceiveWithToken(webRequest, true, out secondaryToken);
+                    IAuthenticatingDeliveryWebService authenticatingWebService = new AuthenticatingAuthManDeliveryWebService(authConnection, new BasicAuthManDeliveryWebService());
+                    dsWebResponse = authenticatingWebService.SendAndReceiveWithToken(webRequest, true, out secondaryToken);
                     secondaryToken = dsWebResponse.Token;
                 }
                 return provider;
@@ -359,8 +359,8 @@ namespace AccountConfig
                 }
                 string secondaryToken = string.Empty;
 
-                IAuthenticatingDeliveryWebService deliveryServicesSet = new AuthenticatingAuthManDeliveryWebService(AuthManager.CreateConnection(), new BasicAuthManDeliveryWebService());
-                return deliveryServicesSet.SendAndReceiveWithToken(webRequest, false, out secondaryToken);
+                IAuthenticatingDeliveryWebService authenticatingWebService = new AuthenticatingAuthManDeliveryWebService(AuthManager.CreateConnection(), new BasicAuthManDeliveryWebService());
+                return authenticatingWebService.SendAndReceiveWithToken(webRequest, false, out secondaryToken);
             }
             catch (Exception ex)
             {
@@ -516,14 +516,14 @@ namespace AccountConfig
 
         public static string GetConfigUrl(string configUrl, bool includePort = true)
         {
-            string gatewayUrl = string.Empty;
+            string baseUrl = string.Empty;
             try
             {
                 Uri url = new Uri(configUrl);
-                gatewayUrl = url.Scheme + "://" + url.Host;
+                baseUrl = url.Scheme + "://" + url.Host;
                 if (includePort)
                 {
-                    gatewayUrl += $":{url.Port}";
+                    baseUrl += $":{url.Port}";
                 }
             }
             catch (Exception ex)
@@ -531,9 +531,9 @@ namespace AccountConfig
                 Tracer.Misc.Error($"Error occurred while preparing url (ConfigUrl:{configUrl}, IncludePort:{includePort}): {ex}.");
             }
 
-            Tracer.Misc.Trace($"Config url for {configUrl} (IncludePort={includePort}): {gatewayUrl}.");
+            Tracer.Misc.Trace($"Config url for {configUrl} (IncludePort={includePort}): {baseUrl}.");
 
-            return gatewayUrl;
+            return baseUrl;
         }
 
         public static string GetTimeStamp()
@@ -542,9 +542,9 @@ namespace AccountConfig
             {
                 var utcTime = DateTime.UtcNow;  //Get current UTC Time
                 var timeSpan = utcTime - new DateTime(1970, 1, 1);    //Get timespan since 1st Jan,1970
-                var milliSeconds = Math.Floor(timeSpan.TotalSeconds);
+                var seconds = Math.Floor(timeSpan.TotalSeconds);
 
-                return milliSeconds.ToString();
+                return seconds.ToString();
             }
             catch (Exception ex)
             {

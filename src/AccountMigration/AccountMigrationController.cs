@@ -140,8 +140,7 @@ namespace AccountMigration
 
             // Matches on host only, so the first provider on the same host as the new URL is
             // chosen.
-            var providerToSwitch = providers.FirstOrDefault(p => new Uri(p.ConfigURL).Host.Equals(hostName, StringComparison.OrdinalIgnoreCase));
-            return providerToSwitch;
+            return providers.FirstOrDefault(p => new Uri(p.ConfigURL).Host.Equals(hostName, StringComparison.OrdinalIgnoreCase));
         }
 
         public bool CheckValidityAndDeleteOldStore(IList<IProvider> providerList,
@@ -152,7 +151,7 @@ namespace AccountMigration
 
             // Only stores that reached Enabled or a later migration state are deleted, and only
             // once expired.
-            if (Convert.ToInt32(providerToDelete.WSMigrationStatus) >= (int)WSMigrationState.Enabled &&
+            if (providerToDelete.WSMigrationStatus >= WSMigrationState.Enabled &&
                 !IsStoreValid(providerToDelete, ref noOfDaysValid))
             {
                 IProvider? providerToSwitch = null;
@@ -244,9 +243,7 @@ namespace AccountMigration
             Tracer.AccountMigration.Trace("Adding the account using configURL - {0}", newWSUrl);
 
             onAddAccountWithoutUiComplete += AddAccountWithoutUiComplete;
-            string requestId = controller.AddAccountWithoutUI(newWSUrl, "false", null, false, "", true);
-
-            this.addAccountRequestId = requestId;
+            this.addAccountRequestId = controller.AddAccountWithoutUI(newWSUrl, "false", null, false, "", true);
             sfAccount.WSMigrationStatus = WSMigrationState.Enabled;
             sfAccount.WSMigrationUrl = newWSUrl;
             hostIndexControl.CurrentView = View.LoadingGrid;
@@ -260,7 +257,7 @@ namespace AccountMigration
             Tracer.AccountMigration.Trace("Status of Add account received");
 
             var addAccountStatus = (AddAccountStatus)e;
-            if (addAccountStatus.requestId == this.addAccountRequestId!)
+            if (addAccountStatus.requestId == this.addAccountRequestId)
             {
                 if (addAccountStatus.isSuccess)
                 {
@@ -298,9 +295,9 @@ namespace AccountMigration
 
             // Remaining skips out of 3; a skip count above 3 wraps the unsigned subtraction to a
             // large number.
-            String cnt = (3u - sfAccount.MigrationSkipCount).ToString();
+            String remainingSkips = (3u - sfAccount.MigrationSkipCount).ToString();
 
-            this.controller.StartAccountMigrationFlow(cnt);
+            this.controller.StartAccountMigrationFlow(remainingSkips);
             this.hostIndexControl.BringGridToFront(Grids.Migration);
         }
 
@@ -313,14 +310,14 @@ namespace AccountMigration
             if (currentProvider != null && (currentProvider.IsCloudAccount() == true))
             {
                 string currentHostName = new Uri(currentProvider.ConfigURL).Host;
-                IProvider? p1 = providers.FirstOrDefault(p => (p.WSMigrationStatus == WSMigrationState.Enabled) &&
-                                                              (string.IsNullOrWhiteSpace(p.WSMigrationUrl) == false) &&
+                IProvider? migratedProvider = providers.FirstOrDefault(p => (p.WSMigrationStatus == WSMigrationState.Enabled) &&
+                                                              !string.IsNullOrWhiteSpace(p.WSMigrationUrl) &&
                                                               (new Uri(p.WSMigrationUrl!).Host == currentHostName));
-                if (p1 != null)
+                if (migratedProvider != null)
                 {
                     Tracer.AccountMigration.Trace("Additional Onboading screen is required.");
                     //Update the state in memory
-                    p1.WSMigrationStatus = WSMigrationState.OnboardingScreenPending;
+                    migratedProvider.WSMigrationStatus = WSMigrationState.OnboardingScreenPending;
 
                     return true;
                 }

@@ -62,7 +62,7 @@ namespace WebToNativeMigration
             if (!Dazzle.Config.IsGoNativeForCloudEnabled ||
                 (string.IsNullOrEmpty(storeUrl) && string.IsNullOrEmpty(gatewayUrl)))
             {
-                Tracer.WebToNativeAccountMigration.Trace((!Dazzle.Config.IsGoNativeForCloudEnabled ? "Web to native migration is not enabled" : "store URLs are not valid for migration. storeUrl: " + storeUrl + " , gatewayUrl: " + gatewayUrl));
+                Tracer.WebToNativeAccountMigration.Trace(!Dazzle.Config.IsGoNativeForCloudEnabled ? "Web to native migration is not enabled" : "store URLs are not valid for migration. storeUrl: " + storeUrl + " , gatewayUrl: " + gatewayUrl);
                 return;
             }
             //remove trailing /
@@ -187,7 +187,7 @@ namespace WebToNativeMigration
                 {
                     Tracer.WebToNativeAccountMigration.Error("Error occurred while converting to punycode representation for url: " + nonAsciiString);
                 }
-                MessageBoxProvider.ShowTopMost(CommonResource.WebToNativeMigrationBlockedMessage + Environment.NewLine + Environment.NewLine + nonAsciiStringPunyCode, MessageBoxButton.OK, MessageBoxImage.Hand, CommonResource.WebToNativeMigrationBlockedTitle);
+                MessageBoxProvider.ShowTopMost(CommonResource.WebToNativeMigrationBlockedMessage + Environment.NewLine + Environment.NewLine + nonAsciiStringPunyCode, MessageBoxButton.OK, MessageBoxImage.Error, CommonResource.WebToNativeMigrationBlockedTitle);
                 Analytics.CtxAnalytics.GetAnalytics().LogEvent(Analytics.CtxAnalyticsConst.CATEGORY_WEB_TO_NATIVE_ACCOUNT, Analytics.CtxAnalyticsConst.ACTION_ADD_ACCOUNT_FROM_WEB_TO_NATIVE, Analytics.CtxAnalyticsConst.LABEL_WEB_TO_NATIVE_ACCOUNT_BLOCKED, 1);
                 return;
             }
@@ -211,7 +211,7 @@ namespace WebToNativeMigration
             Tracer.WebToNativeAccountMigration.Trace("Adding the account using store url: " + storeUrl + " , gateway url: " + gatewayUrl);
             // Subscribed before the add starts so the completion cannot arrive with no handler
             // attached; the handler removes itself after the first event.
-            onAddAccountWithoutUiComplete += new EventHandler(AddAccountWithoutUiComplete);
+            onAddAccountWithoutUiComplete += AddAccountWithoutUiComplete;
             // With only one URL available it is used directly, without a network location check.
             if (string.IsNullOrWhiteSpace(storeUrl))
             {
@@ -255,8 +255,7 @@ namespace WebToNativeMigration
                         $"Adding account with url: {url}");
             Tracer.WebToNativeAccountMigration.Trace("Invoking AddAccountWithoutUI with url: " + url);
             // The returned id is compared with the id on the completion event.
-            string requestId = controller.AddAccountWithoutUI(url, "false", null, false, "", true);
-            addAccountRequestId = requestId;
+            addAccountRequestId = controller.AddAccountWithoutUI(url, "false", null, false, "", true);
         }
 
         private void AddAccountWithoutUiComplete(object? sender, EventArgs e)
@@ -266,9 +265,9 @@ namespace WebToNativeMigration
             onAddAccountWithoutUiComplete -= AddAccountWithoutUiComplete;
             WebToNativeAddAccountStatus status = (WebToNativeAddAccountStatus)e;
             // Events for other requests are ignored without showing dialogs or logging analytics.
-            if ((status.requestId!) == addAccountRequestId)
+            if (status.requestId == addAccountRequestId)
             {
-                if ((status.isSuccess))
+                if (status.isSuccess)
                 {
                     Tracer.WebToNativeAccountMigration.AOLogUserActivityInfo(Dazzle.Config.SupportabilityPrefix + Dazzle.Config.SupportabilityNativeAppMandate + " New store Addition was successful");
                     Tracer.WebToNativeAccountMigration.Trace("New store Addition was successful");
@@ -279,7 +278,7 @@ namespace WebToNativeMigration
                     Tracer.WebToNativeAccountMigration.AOLogUserActivityError(Dazzle.Config.SupportabilityPrefix + Dazzle.Config.SupportabilityNativeAppMandate + " New store Addition failed");
                     Tracer.WebToNativeAccountMigration.Error("New store Addition was not successful");
                     string addAccountFailedMessage = CommonResource.WebToNativeMigrationFailureMessage + Environment.NewLine + Environment.NewLine + trustedUrl;
-                    MessageBoxProvider.Show(CommonResource.WebToNativeMigrationFailureTitle, addAccountFailedMessage, MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBoxProvider.Show(CommonResource.WebToNativeMigrationFailureTitle, addAccountFailedMessage, MessageBoxButton.OK, MessageBoxImage.Error);
                     analytics.LogEvent(Analytics.CtxAnalyticsConst.CATEGORY_WEB_TO_NATIVE_ACCOUNT, Analytics.CtxAnalyticsConst.ACTION_ADD_ACCOUNT_FROM_WEB_TO_NATIVE, Analytics.CtxAnalyticsConst.LABEL_WEB_TO_NATIVE_ACCOUNT_FAILED, 1);
                 }
                 showStoreDialogs?.Invoke();
